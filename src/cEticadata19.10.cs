@@ -8,7 +8,6 @@ using MSSDUtils;
 
 //---------------------------------------------------------------------
 using Eticadata.ERP;                        // Mostra a lista das classes do Eticadata ERP
-using Eticadata.Generics;                   // TabelaSingular, TabelaPlural
 using MSSDriver;
 
 namespace ZalnoLin

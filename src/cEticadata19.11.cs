@@ -7,30 +7,10 @@ using System.Security.Principal;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
-using MSSDAt;
-using MSSDTy;
-using MSSDUt;
-using MSSDQm;
-using MSSDRg;
-using MSSDTb;
-using MSSDBD;
-using MSSDDr;
-using MSSDPs;
-using MSSDUsr;
-using MSSDFuncProcs;
-using MSSDBusinessLogic;
-using MSSDTablesLogic;
 using MSSDatabase;
-using MSSDConfig;
-using MSSDialogs;
 using SQLiteUtils;
 
-using Eticadata.Comun; 
-using Eticadata.Generics; 
-using Eticadata.EtiVersions; 
 using Eticadata.ERP; 
-using Eticadata.Tables;
-using Eticadata.Movs; 
 
 using MSSDUtils;
 

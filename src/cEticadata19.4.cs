@@ -4,9 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using Eticadata.ERP;
-using Eticadata.Generics;
-using Eticadata.Movs;
-using Eticadata.Tables;
 using SQLiteUtils;
 using MSSDUtils;
 

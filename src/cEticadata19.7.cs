@@ -29,9 +29,9 @@ namespace ZalnoLin
                 // The fiscal year code keeps fields 1 and 3 of CFGExercicio and puts the first
                 // four characters of DCCDTA between them, so the year comes from the document
                 // date, not from a fixed setting.
-                sExercicio = MSSDUtils.cStrings.sysExtractString(LORREVEXDatabase.cDatabase.pGetParValue("CFGExercicio"), 1, MSSDUtils.cStrings.sMSSSEP2)
+                sExercicio = MSSDUtils.cStrings.sysExtractString(MSSDatabase.cDatabase.pGetParValue("CFGExercicio"), 1, MSSDUtils.cStrings.sMSSSEP2)
                                 + MSSDUtils.cStrings.sysLeft(dtDCC["DCCDTA"].ToString(), 4)
-                                + MSSDUtils.cStrings.sysExtractString(LORREVEXDatabase.cDatabase.pGetParValue("CFGExercicio"), 3, MSSDUtils.cStrings.sMSSSEP2);
+                                + MSSDUtils.cStrings.sysExtractString(MSSDatabase.cDatabase.pGetParValue("CFGExercicio"), 3, MSSDUtils.cStrings.sMSSSEP2);
                 string sEFFCli = dtDCC["DCCCLI"].ToString();
                 // A supplier code may come with an "F." prefix; it is removed so the rest can be
                 // parsed as the number, e.g. "F.123" becomes "123". int.Parse throws on anything
@@ -43,7 +43,7 @@ namespace ZalnoLin
                 // The supplier record is only filled in and saved when CFGCriaCliDoc is "1" and
                 // Find returned a new record; an existing supplier is never overwritten. Fields
                 // are cut to 50 or 80 characters.
-                if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCriaCliDoc") == "1" && EtiFornecedor.IsNew)
+                if (MSSDatabase.cDatabase.pGetParValue("CFGCriaCliDoc") == "1" && EtiFornecedor.IsNew)
                 {
                     EtiFornecedor.Nome = MSSDUtils.cStrings.sysLeft(dtDCC["DCCNOM"].ToString(), 50);
                     EtiFornecedor.MoradaLin1 = MSSDUtils.cStrings.sysLeft(dtDCC["DCCMOR"].ToString(), 80);
@@ -70,7 +70,7 @@ namespace ZalnoLin
 
 
                 // verifica se existe o documento
-                System.Data.DataRow dtDocumento = LORREVEXDriver.cDriver.pGetDocumentByLORREVEXCode(dtDCC["DCCTPD"].ToString(), out sMsg);
+                System.Data.DataRow dtDocumento = MSSDriver.cDriver.pGetDocumentByMSSCode(dtDCC["DCCTPD"].ToString(), out sMsg);
 
                 // Encomendas de fornecedores
                 supplierOrder = EtiApp.Movimentos.MovEncomendasFor.GetNew(dtDocumento["DOCERP"].ToString());
@@ -94,7 +94,7 @@ namespace ZalnoLin
                 // The supplier is applied through AlteraEntidade so its dependent data is loaded,
                 // not only the header code.
                 supplierOrder.AlteraEntidade(Eticadata.ERP.EtiEnums.TpEntidade.Fornecedor1, int.Parse(sEFFCli), true);
-                supplierOrderHeader.AbrevMoeda = LORREVEXDatabase.cDatabase.pGetParValue("CFGMoedaDefault");
+                supplierOrderHeader.AbrevMoeda = MSSDatabase.cDatabase.pGetParValue("CFGMoedaDefault");
                 supplierOrderHeader.cambio = 1D;
 
                 // DCCCVD counts as empty when blank or equal to sEOT; then the supplier's payment
@@ -105,7 +105,7 @@ namespace ZalnoLin
                     if (EtiFornecedor.CodCondPag != "")
                         supplierOrderHeader.CodCondPag = EtiFornecedor.CodCondPag;
                     else
-                        supplierOrderHeader.CodCondPag = LORREVEXDatabase.cDatabase.pGetParValue("CFGCondVendDefault");
+                        supplierOrderHeader.CodCondPag = MSSDatabase.cDatabase.pGetParValue("CFGCondVendDefault");
                 }
                 else
                     supplierOrderHeader.CodCondPag = dtDCC["DCCCVD"].ToString();
@@ -118,9 +118,9 @@ namespace ZalnoLin
 
                 // Applies the default once more in case the chosen value was itself empty.
                 if (supplierOrderHeader.CodCondPag == "" || supplierOrderHeader.CodCondPag == null)
-                    supplierOrderHeader.CodCondPag = LORREVEXDatabase.cDatabase.pGetParValue("CFGCondVendDefault");
+                    supplierOrderHeader.CodCondPag = MSSDatabase.cDatabase.pGetParValue("CFGCondVendDefault");
 
-                supplierOrderHeader.DataVencimento = MSSDUtils.cConversions.sysLORREVEXDateToDateTime(dtDCC["DCCDTE"].ToString());
+                supplierOrderHeader.DataVencimento = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTE"].ToString());
                 supplierOrderHeader.DescontoCab = MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCDCG"].ToString());
                 supplierOrderHeader.DescontoFin = MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCDPP"].ToString());
                 supplierOrderHeader.AbrevSubZona = EtiFornecedor.AbrevSubZona;
@@ -136,9 +136,9 @@ namespace ZalnoLin
 
                 // Date, opening date and change date all take the document date from the mobile
                 // system.
-                supplierOrderHeader.Data = MSSDUtils.cConversions.sysLORREVEXDateToDateTime(dtDCC["DCCDTA"].ToString());
-                supplierOrderHeader.DataAbertura = MSSDUtils.cConversions.sysLORREVEXDateToDateTime(dtDCC["DCCDTA"].ToString());
-                supplierOrderHeader.DataAlteracao = MSSDUtils.cConversions.sysLORREVEXDateToDateTime(dtDCC["DCCDTA"].ToString());
+                supplierOrderHeader.Data = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                supplierOrderHeader.DataAbertura = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                supplierOrderHeader.DataAlteracao = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                 supplierOrderHeader.Numero = int.Parse(dtDCC["DCCNDC"].ToString());
                 string sNum = dtDCC["DCCRQC"].ToString();
                 supplierOrderHeader.NumExterno = sNum;
@@ -196,7 +196,7 @@ namespace ZalnoLin
                     // Lots are only created when CFGCriaLoteDoc is "1". Dates are read as
                     // yyyyMMdd, with the document date used when DCTDTL is empty. Any error here,
                     // including a bad date, is dropped and the line is still imported.
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCriaLoteDoc") == "1" && dtDCTCurr != null)
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCriaLoteDoc") == "1" && dtDCTCurr != null)
                     {
                         try
                         {
@@ -259,7 +259,7 @@ namespace ZalnoLin
                     // CFGDesc1ValUnit chooses slot 5 (unit value) or slot 4.
                     if (dDesconto1 > 0 || (supplierOrder.Lines[iLinha].DescontoValorUnit > 0 && dDesconto1 == 0))
                     {
-                        if (LORREVEXDatabase.cDatabase.pGetParValue("CFGDesc1ValUnit") == "1")
+                        if (MSSDatabase.cDatabase.pGetParValue("CFGDesc1ValUnit") == "1")
                             supplierOrder.AlteraDesconto(5, iLinha, dDesconto1);
                         else
                             supplierOrder.AlteraDesconto(4, iLinha, dDesconto1);
@@ -304,35 +304,35 @@ namespace ZalnoLin
                     // Formula is always set to "1".
                     supplierOrder.Lines[iLinha].Formula = "1";
 
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGClassificaLinhas") == "1")
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGClassificaLinhas") == "1")
                         supplierOrder.Lines[iLinha].CodClassMovStk = dtDCL2["DCLMTD"].ToString();
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGContadoresFlag") == "1")
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGContadoresFlag") == "1")
                     {
                         // The counter fields are skipped when their index is 0 or less; int.Parse
                         // throws when the setting is empty.
-                        if (int.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")) > 0)
-                            supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")), dtDCC["DCCCTA"].ToString());
-                        if (int.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")) > 0)
-                            supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")), dtDCC["DCCUCT"].ToString());
+                        if (int.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")) > 0)
+                            supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")), dtDCC["DCCCTA"].ToString());
+                        if (int.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")) > 0)
+                            supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")), dtDCC["DCCUCT"].ToString());
                     }
                     // NumLinhaReserva mirrors the line number.
                     supplierOrder.Lines[iLinha].NumLinhaReserva = iLinha;
-                    supplierOrder.Lines[iLinha].DataEntrega = MSSDUtils.cConversions.sysLORREVEXDateToDateTime(dtDCL2["DCLDTE"].ToString());
+                    supplierOrder.Lines[iLinha].DataEntrega = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCL2["DCLDTE"].ToString());
                     // Each extra field is only written when both its index setting and its value
                     // are filled in. The DCT ones read fields 2 to 4 of the lot's DCTACL and need
                     // a lot.
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1") != "" && (dtDCL2["DCLSU1"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1")), dtDCL2["DCLSU1"].ToString());
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2") != "" && (dtDCL2["DCLSU2"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2")), dtDCL2["DCLSU2"].ToString());
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3") != "" && (dtDCL2["DCLSU3"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3")), dtDCL2["DCLSU3"].ToString());
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL));
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU2") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 3, MSSDUtils.cStrings.sMSSSEPACL) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU2")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 3, MSSDUtils.cStrings.sMSSSEPACL));
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU3") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 4, MSSDUtils.cStrings.sMSSSEPACL) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(LORREVEXDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU3")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 4, MSSDUtils.cStrings.sMSSSEPACL));
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1") != "" && (dtDCL2["DCLSU1"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1")), dtDCL2["DCLSU1"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2") != "" && (dtDCL2["DCLSU2"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2")), dtDCL2["DCLSU2"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3") != "" && (dtDCL2["DCLSU3"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3")), dtDCL2["DCLSU3"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL));
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU2") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 3, MSSDUtils.cStrings.sMSSSEPACL) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU2")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 3, MSSDUtils.cStrings.sMSSSEPACL));
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU3") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 4, MSSDUtils.cStrings.sMSSSEPACL) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU3")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 4, MSSDUtils.cStrings.sMSSSEPACL));
 
                     // Campos de utilizador da linha
                     miCamposServico = pPreencheCamposUtilizador(dtDCL2, "DCL", sLORREVEXProductVersion, out sMsg);
@@ -377,7 +377,7 @@ namespace ZalnoLin
 
                     // The adjustment line is only added when CFGLinhaAcerto is "1" and the gap is
                     // within CFGLinhaAcertoMargem; otherwise the document fails with both totals.
-                    if (LORREVEXDatabase.cDatabase.pGetParValue("CFGLinhaAcerto") == "1" && Math.Abs(dDiferenca) <= MSSDUtils.cConversions.sysStringToDouble(LORREVEXDatabase.cDatabase.pGetParValue("CFGLinhaAcertoMargem")))
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGLinhaAcerto") == "1" && Math.Abs(dDiferenca) <= MSSDUtils.cConversions.sysStringToDouble(MSSDatabase.cDatabase.pGetParValue("CFGLinhaAcertoMargem")))
                     {
                         iLinha++;
                         supplierOrder.AddLin(ref iLinha);

@@ -1,21 +1,14 @@
 using Eticadata.ERP;
-using Eticadata.ERP.EtiEnums;
-using Eticadata.Tables;
-using Eticadata.Movs;
-using Eticadata.Generics;
+using static Eticadata.ERP.EtiEnums;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using MSSDUtils;
 using MSSDatabase;
-using Eticadata.EtiVersions;
-using ZalnoLin.formsera19;
-using Eticadata.Cust._748.CombustiveisInfConsumidor;
 using SQLiteUtils;
 using MSSDriver;
 using static MSSDriver.cDriver;
-using MSSDatabase.DataModel;
 using static MSSDatabase.cDatabase;
 
 namespace ZalnoLin

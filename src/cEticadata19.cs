@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using Eticadata.Cust._748.CombustiveisInfConsumidor; // Dll customizada documentação _542
 using Eticadata.ERP;
-using Eticadata.Generics;
 using MSSDatabase;
 using MSSDUtils;
 
