@@ -49,12 +49,14 @@ namespace ZalnoLin.Tests
 
         public void Par(string sNome, string sValor) => Sql("insert or replace into MSPAR values ('" + sNome + "', '" + sValor.Replace("'", "''") + "');");
 
-        public DataRow[] Linhas(string sTabela, string sWhere = "1 = 1")
+        public DataTable Tabela(string sTabela, string sWhere = "1 = 1")
         {
             DataTable dt = cDatabase.BO_RunQryWithResult("select * from " + sTabela + " where " + sWhere + " order by rowid", out string sMsg);
             dt.TableName = sTabela;
-            return dt.Select();
+            return dt;
         }
+
+        public DataRow[] Linhas(string sTabela, string sWhere = "1 = 1") => Tabela(sTabela, sWhere).Select();
 
         public DataRow Linha(string sTabela, string sWhere = "1 = 1") => Linhas(sTabela, sWhere).First();
 

@@ -126,9 +126,9 @@ namespace ZalnoLin.Tests
             {
                 string sMsg;
                 a.Sql("insert into LCE (LCECOD, LCELCE, LCENOM) values ('1', '2', 'Armazém');");
-                Assert.True(cEticadata19.pLocaisEntrega(a.Linha("LCE"), a.Vendedor, "", out sMsg), sMsg);
-                a.Sql("update LCE set LCENOM = 'Loja'");
-                Assert.True(cEticadata19.pLocaisEntrega(a.Linha("LCE"), a.Vendedor, "", out sMsg), sMsg);
+                Assert.True(cEticadata19.pLocaisEntrega(a.Linha("LCE", "LCELCE = '2'"), a.Vendedor, "", out sMsg), sMsg);
+                a.Sql("update LCE set LCENOM = 'Loja' where LCELCE = '2'");
+                Assert.True(cEticadata19.pLocaisEntrega(a.Linha("LCE", "LCELCE = '2'"), a.Vendedor, "", out sMsg), sMsg);
                 XElement d = a.Erp("Direccoes", "0|1|2");
                 Assert.Equal("Loja", (string)d.Attribute("Nome"));
                 Assert.Equal("2", (string)d.Attribute("Numero"));

@@ -10,3 +10,27 @@ INSERT INTO MSUSR (USRTER, USRZona, USRSubZona, USRACL, USRContaCheque, USRConta
 
 INSERT INTO CLI (CLICOD, CLINOM, CLIMOR, CLILOC, CLICPT, CLINCT, CLICVD, CLIACL) VALUES
  ('1', 'Cliente Exemplo', 'Rua Direita 1', 'Porto', '4000-001', '501234567', 'PP', char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || '3');
+INSERT INTO CLI (CLICOD, CLINOM, CLIMOR, CLILOC, CLINCT) VALUES ('F.50', 'Fornecedor Exemplo', 'Av. Central 9', 'Braga', '502345678');
+INSERT INTO CNT (CNTCID, CNTCLI, CNTNOM, CNTCRG, CNTTEL, CNTEML) VALUES ('1', '1', 'Ana Costa', 'Compras', '220000000', 'ana@exemplo.pt');
+INSERT INTO LCE (LCECOD, LCELCE, LCENOM, LCEMOR, LCELOC, LCECPT) VALUES ('1', '1', 'Armazém Norte', 'Rua B 2', 'Maia', '4470-001');
+
+-- Document types (DOCCateg: 2 customer order, 3 sales, 4 stock, 5 purchase, 6 supplier order).
+INSERT INTO MSDOC (DOCMSS, DOCERP, DOCCateg, DOCArmazem, DOCDirection, DOCRegulDoc) VALUES
+ ('FT', 'FAC', '3', '', '2', '2'), ('EC', 'ECL', '2', '', '2', '2'), ('TS', 'TRF', '4', '2', '2', ''),
+ ('CP', 'VFA', '5', '', '3', ''), ('EF', 'EFO', '6', '', '3', '');
+
+-- An invoice: two lines (23% with 10% off, 6% with 2.00 off the line), one lot, cash and cheque.
+INSERT INTO DCC (DCCEXR, DCCTPD, DCCSER, DCCNDC, DCCCLI, DCCNOM, DCCNCT, DCCDTA, DCCHOR, DCCTDC, DCCSIG, DCCSIV, DCCACL) VALUES
+ ('2026', 'FT', 'A', '1', '1', 'Cliente Exemplo', '501234567', '20260110', '1030', '41.22', 'QUJD', '1', replace('|||||||||||||||||||||||||||||||||||||3', '|', char(7)));
+INSERT INTO DCL (DCLEXR, DCLTPD, DCLSER, DCLNDC, DCLLIN, DCLART, DCLDSA, DCLQTD, DCLPRU, DCLIVA, DCLTDC, DCLVD1) VALUES
+ ('2026', 'FT', 'A', '1', '1', 'A1', 'Parafuso', '2', '10', '3', '10', ''),
+ ('2026', 'FT', 'A', '1', '2', 'B2', 'Livro', '1', '20', '1', '', '2');
+INSERT INTO DCT (DCTEXR, DCTTPD, DCTSER, DCTNDC, DCTLIN, DCTLOT, DCTQTD) VALUES ('2026', 'FT', 'A', '1', '1', 'L1', '2');
+INSERT INTO DCP (DCPEXR, DCPTPD, DCPSER, DCPNDC, DCPTIP, DCPVLD, DCPVLC, DCPBAN, DCPNMC, DCPDTC) VALUES
+ ('2026', 'FT', 'A', '1', 'NUM', '20', '', '', '', ''), ('2026', 'FT', 'A', '1', 'CHQ', '', '21.22', 'BCP', '123', '20260115');
+
+-- A customer order of 3 x A1 at 10 (23%).
+INSERT INTO DCC (DCCEXR, DCCTPD, DCCSER, DCCNDC, DCCCLI, DCCDTA, DCCTDC, DCCACL) VALUES
+ ('2026', 'EC', 'A', '1', '1', '20260105', '36.9', replace('|||||||||||||||||||||||||||||||||||||3', '|', char(7)));
+INSERT INTO DCL (DCLEXR, DCLTPD, DCLSER, DCLNDC, DCLLIN, DCLART, DCLDSA, DCLQTD, DCLPRU, DCLIVA) VALUES
+ ('2026', 'EC', 'A', '1', '1', 'A1', 'Parafuso', '3', '10', '3');

@@ -53,7 +53,7 @@ namespace Eticadata.ERP
 
         internal static void Guardar(string sTabela, string sChave, object oRegisto)
         {
-            XElement eNovo = Xml.Gravar(sTabela.TrimEnd('s'), oRegisto);
+            XElement eNovo = Xml.Gravar(oRegisto.GetType().Name, oRegisto);
             eNovo.SetAttributeValue("Chave", sChave);
             XElement eAntigo = Procurar(sTabela, sChave);
             if (eAntigo != null)
@@ -107,6 +107,8 @@ namespace Eticadata.ERP
                 if (v == null) continue;
                 if (Simples(p.PropertyType))
                     e.SetAttributeValue(p.Name, Texto(v));
+                else if (v is ICollection col && col.Count == 0)
+                    continue;
                 else if (v is IDictionary dic)
                 {
                     XElement eDic = new XElement(p.Name);
