@@ -178,7 +178,7 @@ namespace ZalnoLin
 
             // The user-field loader reports errors through sQry. A non-empty sQry aborts the line
             // with an exception, after its other fields have already been set.
-            cmpUser = pPreencheCamposUtilizador(dtLinha, "DCC", sMSSProductVersion, out sQry);
+            cmpUser = pPreencheCamposUtilizador(dtLinha, "DCL", sMSSProductVersion, out sQry);
             if (sQry != "")
                 throw new Exception("Erro Campos de Utilizador: " + sQry);
             for (int i = 0; i < cmpUser.Count; i++)

@@ -50,9 +50,9 @@ namespace ZalnoLin
                         cStrings.sysExtractString(cDatabase.pGetParValue("CFGExercicio"), 3, cStrings.sMSSSEP2);
                 string strCodEnt = dtDCC["DCCCLI"].ToString();
                 // A supplier code prefixed with "F." has the prefix removed before being parsed as
-                // a number. A code shorter than two characters, or one that is not numeric after
-                // stripping, throws and is reported through sMsg.
-                if (strCodEnt.Substring(0, 2).ToUpper() == "F.")
+                // a number. A code that is not numeric after stripping throws and is reported
+                // through sMsg.
+                if (strCodEnt.Length >= 2 && strCodEnt.Substring(0, 2).ToUpper() == "F.")
                 {
                     strCodEnt = strCodEnt.Substring(2, strCodEnt.Length - 2);
                 }
@@ -448,7 +448,7 @@ namespace ZalnoLin
 
                             for (i = 0; i < ltCamposUtiPag.Count; i++)
                             {
-                                EtiRecLin.set_CampoAdicional((short)cConversions.sysStringToInt(ltCamposUtiPag[i].sIndica), ltCamposUtiPag[i].sValue);
+                                EtiCompra.LinhaPag(p).set_CampoAdicional((short)cConversions.sysStringToInt(ltCamposUtiPag[i].sIndica), ltCamposUtiPag[i].sValue);
                             }
                             
                             p++;

@@ -237,7 +237,8 @@ namespace Eticadata.ERP
             l.PrecoUnitario = Cab is MovCompraCab ? a.PrecoCusto : a.PrecoVenda;
             l.CodTaxaIVA = a.CodigoTaxaIvaVenda;
             l.TaxaIVA = a.TaxaIVAVenda;
-            l.CodArmazem = a.CodArmazem;
+            if (l.CodArmazem == "")
+                l.CodArmazem = a.CodArmazem;
             l.TipoLinha = TpLinha.Artigo;
             l.Composition.Clear();
             if (a.TipoComposicao == 1)
