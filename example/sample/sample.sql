@@ -5,8 +5,8 @@ INSERT INTO MSPAR (PARNOM, PARVAL) VALUES
  ('CFGExercicio', char(2) || '[YEAR]' || char(2)), ('CFGSeccaoGeral', '1'), ('CFGMoedaDefault', 'EUR'),
  ('CFGCondVendDefault', 'PP'), ('CFGFormaPagDefault', 'NUM'), ('CFGNumDocsCacheETI', '0'), ('CFGNovoCliVend', '1');
 
-INSERT INTO MSUSR (USRTER, USRZona, USRSubZona, USRACL, USRContaCheque, USRContaNumer, USRContaOutros, USRTecnico) VALUES
- (1, 'N', 'N1', '1' || char(7) || 'V1' || char(7) || 'A2' || char(7) || 'A1', 'CHQ', 'CX', 'OUT', '1');
+INSERT INTO MSUSR (USRTER, USRZona, USRSubZona, USRACL, USRContaCheque, USRContaNumer, USRContaOutros, USRS50CCodCaixa, USRTecnico) VALUES
+ (1, 'N', 'N1', '1' || char(7) || 'V1' || char(7) || 'A2' || char(7) || 'A1', 'CHQ', 'CX', 'OUT', 'CX', '1');
 
 INSERT INTO CLI (CLICOD, CLINOM, CLIMOR, CLILOC, CLICPT, CLINCT, CLICVD, CLIACL) VALUES
  ('1', 'Cliente Exemplo', 'Rua Direita 1', 'Porto', '4000-001', '501234567', 'PP', char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || char(7) || '3');
@@ -50,3 +50,14 @@ INSERT INTO DCT (DCTEXR, DCTTPD, DCTSER, DCTNDC, DCTLIN, DCTLOT, DCTQTD) VALUES 
 INSERT INTO DCC (DCCEXR, DCCTPD, DCCSER, DCCNDC, DCCDTA, DCCARO, DCCARD) VALUES ('2026', 'TS', 'A', '1', '20260114', 'A1', 'A2');
 INSERT INTO DCL (DCLEXR, DCLTPD, DCLSER, DCLNDC, DCLLIN, DCLART, DCLQTD) VALUES ('2026', 'TS', 'A', '1', '1', 'A1', '4');
 INSERT INTO DCT (DCTEXR, DCTTPD, DCTSER, DCTNDC, DCTLIN, DCTLOT, DCTQTD) VALUES ('2026', 'TS', 'A', '1', '1', 'L9', '4');
+
+-- A receipt settling the invoice FT A/1 in cash, and an expense paid to supplier 50.
+INSERT INTO MSDOC (DOCMSS, DOCERP, DOCCateg) VALUES ('RC', 'REC', '7');
+INSERT INTO RCC (RCCTPD, RCCSER, RCCNDC, RCCCLI, RCCDTA, RCCVLD, RCCACL) VALUES
+ ('RC', 'A', '1', '1', '20260120', '0', replace('||||||||||||S', '|', char(7)));
+INSERT INTO RCL (RCLTPD, RCLSER, RCLNDC, RCLDOT, RCLDOS, RCLDON, RCLDOE, RCLDDO, RCLVLO, RCLVLR) VALUES
+ ('RC', 'A', '1', 'FT', 'A', '1', '2026', '20260110', '41.22', '41.22');
+INSERT INTO RCP (RCPTPD, RCPSER, RCPNDC, RCPTIP, RCPVLD) VALUES ('RC', 'A', '1', 'NUM', '41.22');
+INSERT INTO MSTER (TERTER, TERPAR, TERVAL) VALUES (1, 'DVS', 'S');
+INSERT INTO DPS (DPSSER, DPSNUM, DPSDTA, DPSVLT, DPSDSC, DPSTDP, DPSACL) VALUES
+ ('D', '1', '20260111', '15.5', 'Almoço', 'REF', replace('|50', '|', char(7)));
