@@ -61,3 +61,19 @@ INSERT INTO RCP (RCPTPD, RCPSER, RCPNDC, RCPTIP, RCPVLD) VALUES ('RC', 'A', '1',
 INSERT INTO MSTER (TERTER, TERPAR, TERVAL) VALUES (1, 'DVS', 'S');
 INSERT INTO DPS (DPSSER, DPSNUM, DPSDTA, DPSVLT, DPSDSC, DPSTDP, DPSACL) VALUES
  ('D', '1', '20260111', '15.5', 'Almoço', 'REF', replace('|50', '|', char(7)));
+
+-- A service order "ORC.A1" 1 for customer 1 on new equipment EQ1, with two activities: one uses
+-- 2 x A1 (a serial and a lot), the other 1.5 hours of the service SRV1.
+INSERT INTO MSPAR (PARNOM, PARVAL) VALUES ('CFGFieldCodEstAbertoETI', 'ABE'), ('CFGFieldCodEstPendenteETI', 'PEN'),
+ ('CFGFieldCodEstFechadoETI', 'FEC'), ('CFGFieldCodEstAnuladoETI', 'ANU'), ('CFGFieldCodTipoEquiETI', '1'),
+ ('CFGFieldCodMarcaEquiETI', 'MRC'), ('CFGFieldCodModeloEquiETI', 'MOD'), ('CFGFieldCodTipoIntervencao', 'INT');
+INSERT INTO SRV (SRVEXR, SRVSER, SRVNDC, SRVCLI, SRVSTP, SRVDPB, SRVDTR, SRVDTA, SRVHRA, SRVNOM, SRVSTS) VALUES
+ ('1', 'ORC.A1', '1', '1', 'REP', 'Caldeira não liga', '20260115', '20260115', '0900', 'Cliente Exemplo', 'A');
+INSERT INTO SEQ (SEQEXR, SEQSER, SEQNDC, SEQEQP, SEQEDI) VALUES ('1', 'ORC.A1', '1', 'EQ1', '20260101093000');
+INSERT INTO SIT (SITEXR, SITSER, SITNDC, SITLIN, SITDSC, SITDTI, SITHRI, SITACL) VALUES
+ ('1', 'ORC.A1', '1', '1', 'Substituir peças', '20260115', '0930', replace('|||||MAN', '|', char(7))),
+ ('1', 'ORC.A1', '1', '2', 'Afinação', '20260115', '1100', '');
+INSERT INTO SMT (SMTEXR, SMTSER, SMTNDC, SMTLEQ, SMTLIN, SMTART, SMTPUN, SMTQT2) VALUES
+ ('1', 'ORC.A1', '1', 1, 1, 'A1', '10', '2'), ('1', 'ORC.A1', '1', 2, 1, 'SRV1', '25', '1.5');
+INSERT INTO SLN (SLNEXR, SLNSER, SLNNDC, SLNLEQ, SLNLIN, SLNLIL, SLNNSR, SLNLOT) VALUES
+ ('1', 'ORC.A1', '1', 1, 1, '1', 'SN-001', ''), ('1', 'ORC.A1', '1', 1, 1, '', '', 'LT1');

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Xml.Serialization;
 using Eticadata.ERP.AutoGestEnums;
 using static Eticadata.ERP.EtiEnums;
 
@@ -65,12 +66,14 @@ namespace Eticadata.ERP
         public bool Gerado { get; set; }
         public double TempoPrevisto { get; set; }
         public double TempoReal { get; set; }
+        [XmlIgnore] public bool PorDefeito { get; set; }
     }
 
     public class Actividades : List<MovAPVReparacaoItensActividade>
     {
         public MovAPVReparacaoItensActividade CreateNew() => new MovAPVReparacaoItensActividade { NumLinha = Count + 1 };
-        public void RemoveAll() => Clear();
+        // Removes the activities the ERP created by default.
+        public void RemoveAll() => RemoveAll(a => a.PorDefeito);
     }
 
     public class MovAPVReparacaoLinNrSerie
@@ -126,10 +129,14 @@ namespace Eticadata.ERP
         public Actividades Actividades { get; } = new Actividades();
         public List<MovAPVReparacaoLin> LinhasMateriais { get; } = new List<MovAPVReparacaoLin>();
 
+        // Today's dates and one default activity.
         public void SetDefaultValues()
         {
             Cabecalho.DataAbertura = DateTime.Today;
             Cabecalho.DataMov = DateTime.Today;
+            MovAPVReparacaoItensActividade a = Actividades.CreateNew();
+            a.PorDefeito = true;
+            Actividades.Add(a);
         }
 
         public void AlteraCliente(int iCliente, bool b)
