@@ -160,11 +160,6 @@ namespace Eticadata.ERP
                 r.IsNew = false;
             return o;
         }
-
-        internal static T Copia<T>(T o)
-        {
-            return (T)Ler(Gravar("Copia", o), o.GetType());
-        }
     }
 
     // What every ERP record has: its state, the last error and the user fields (by name or index).

@@ -8,7 +8,7 @@ namespace MSSDriver
 {
     public static class cDriver
     {
-        public static DataRow drSalesmanSync = null;
+        private static DataRow drSalesmanSync = null;
         private static DataTable dtFieldMaps = null;
 
         public static DataRow pGetDocumentByMSSCode(string sCode, out string sMsg)

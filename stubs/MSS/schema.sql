@@ -2,7 +2,7 @@
 -- back office) and the ERP's table that the driver queries. Record tables hold the columns the
 -- driver reads, plus the key columns that tie child rows to their header.
 
--- Settings: pGetParValue(PARNOM).
+-- Settings: pGetParValue(PARNOM). CFGModoMultiEmpresaDisplay "1" is the multi-company display mode.
 CREATE TABLE MSPAR (PARNOM TEXT PRIMARY KEY, PARVAL TEXT NOT NULL DEFAULT '');
 
 -- Document types. DOCCateg: 2 customer order, 3 sales document, 4 stock document,
