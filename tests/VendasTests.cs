@@ -80,6 +80,18 @@ namespace ZalnoLin.Tests
         }
 
         [Fact]
+        public void pDocVenda_ArtigoQueOERPNaoTemDevolveOErroDoERP()
+        {
+            using (Ambiente a = new Ambiente())
+            {
+                a.Sql("update DCL set DCLART = 'ZZ' where DCLTPD = 'FT' and DCLLIN = '2'");
+                Assert.False(Documento(a, "FT"));
+                Assert.Equal("DOC003 - O artigo ZZ da linha 2 não existe", a.Erro);
+                Assert.Null(a.Erp("Vendas", "FAC|2026|A|1"));
+            }
+        }
+
+        [Fact]
         public void pDocVenda_CriaOClienteDesconhecidoEGravaAnulado()
         {
             using (Ambiente a = new Ambiente())
