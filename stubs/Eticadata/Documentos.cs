@@ -448,13 +448,14 @@ namespace Eticadata.ERP
         public TDoc Find(string sTpDoc, string sExercicio, int iNumero, string sSeccao)
         {
             TDoc d = Dados.Ler<TDoc>(sTabela, Dados.Chave(sTpDoc, sExercicio, sSeccao, iNumero));
-            if (d == null)
+            if (d != null)
             {
-                d = GetNew(sTpDoc, sSeccao);
-                d.Cab.CodExercicio = sExercicio;
-                d.Cab.Numero = iNumero;
+                d.DocDescricao = TipoDocumento.DescricaoDe("TiposDocumentos", sTpDoc);
+                return d;
             }
-            d.DocDescricao = TipoDocumento.DescricaoDe("TiposDocumentos", sTpDoc);
+            d = GetNew(sTpDoc, sSeccao);
+            d.Cab.CodExercicio = sExercicio;
+            d.Cab.Numero = iNumero;
             return d;
         }
 

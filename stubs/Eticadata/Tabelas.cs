@@ -17,10 +17,13 @@ namespace Eticadata.ERP
             this.sNome = sNome;
         }
 
+        // The stored record (a copy), or null.
+        protected T Le(string sChave) => Dados.Ler<T>(sNome, sChave);
+
         // The stored record (a copy), or a new one with its key set when there is none.
         protected T Procura(string sChave, Action<T> fNovo)
         {
-            T r = Dados.Ler<T>(sNome, sChave);
+            T r = Le(sChave);
             if (r == null)
                 fNovo(r = new T());
             return r;
@@ -289,9 +292,8 @@ namespace Eticadata.ERP
 
     public class TiposDocumentos : TabelaEti<TipoDocumento>
     {
-        private readonly string sTabela;
-        public TiposDocumentos(string sTabela) : base(sTabela) { this.sTabela = sTabela; }
-        public TipoDocumento Find(string sAbrev) => Dados.Ler<TipoDocumento>(sTabela, sAbrev);
+        public TiposDocumentos(string sTabela) : base(sTabela) { }
+        public TipoDocumento Find(string sAbrev) => Le(sAbrev);
     }
 
     public class Funcionario : RegistoEti
@@ -308,6 +310,6 @@ namespace Eticadata.ERP
     public class Funcionarios : TabelaEti<Funcionario>
     {
         public Funcionarios() : base("Funcionarios") { }
-        public Funcionario Find(int iCodigo) => Dados.Ler<Funcionario>("Funcionarios", iCodigo.ToString());
+        public Funcionario Find(int iCodigo) => Le(iCodigo.ToString());
     }
 }
