@@ -319,10 +319,10 @@ namespace ZalnoLin
                             bFuncionarioActivity = true;
 
                             // Ticket #28840
-                            if (bIsNew == true)
+                            if (bIsNew == true && dtAct == dtSIT[0])
                             {
                                 // On a new document, any activities created by defaults are wiped
-                                // before each item is matched.
+                                // before the first item is matched.
                                 oApvRep.Actividades.RemoveAll();
                             }
 

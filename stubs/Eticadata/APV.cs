@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Serialization;
 using Eticadata.ERP.AutoGestEnums;
 using static Eticadata.ERP.EtiEnums;
 
@@ -66,14 +65,12 @@ namespace Eticadata.ERP
         public bool Gerado { get; set; }
         public double TempoPrevisto { get; set; }
         public double TempoReal { get; set; }
-        [XmlIgnore] public bool PorDefeito { get; set; }
     }
 
     public class Actividades : List<MovAPVReparacaoItensActividade>
     {
         public MovAPVReparacaoItensActividade CreateNew() => new MovAPVReparacaoItensActividade { NumLinha = Count + 1 };
-        // Removes the activities the ERP created by default.
-        public void RemoveAll() => RemoveAll(a => a.PorDefeito);
+        public void RemoveAll() => Clear();
     }
 
     public class MovAPVReparacaoLinNrSerie
@@ -134,9 +131,7 @@ namespace Eticadata.ERP
         {
             Cabecalho.DataAbertura = DateTime.Today;
             Cabecalho.DataMov = DateTime.Today;
-            MovAPVReparacaoItensActividade a = Actividades.CreateNew();
-            a.PorDefeito = true;
-            Actividades.Add(a);
+            Actividades.Add(Actividades.CreateNew());
         }
 
         public void AlteraCliente(int iCliente, bool b)

@@ -63,7 +63,7 @@ namespace MSSDUtils
             return double.TryParse((s ?? "").Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double d) ? d : 0;
         }
 
-        // Reads the digits of the text as yyyyMMdd; MinValue when they are not a date.
+        // Reads the text as yyyyMMdd; MinValue when it is not a date.
         public static DateTime sysMSSDateToDateTime(this string s)
         {
             return pParse(s, "yyyyMMdd");
@@ -76,8 +76,7 @@ namespace MSSDUtils
 
         private static DateTime pParse(string s, string sFormat)
         {
-            string sDigits = new string((s ?? "").Where(char.IsDigit).ToArray());
-            return DateTime.TryParseExact(cStrings.sysLeft(sDigits, sFormat.Length), sFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dt) ? dt : DateTime.MinValue;
+            return DateTime.TryParseExact(cStrings.sysLeft(s ?? "", sFormat.Length), sFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dt) ? dt : DateTime.MinValue;
         }
 
         // "HHmm" or "HHmmss" as "HH:mm", or "HH:mm:ss" when bSeconds is true.
