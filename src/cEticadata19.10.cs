@@ -313,10 +313,10 @@ namespace ZalnoLin
                         bool bFuncionarioActivity = false;
                         foreach (DataRow dtAct in dtSIT)
                         {
-                            // These flags are reset for each item. bAddNewActivity is not reset;
-                            // it is only changed by the branches below.
+                            // These flags are reset for each item.
                             bFirstLineIsZero = false;
                             bFuncionarioActivity = true;
+                            bAddNewActivity = false;
 
                             // Ticket #28840
                             if (bIsNew == true && dtAct == dtSIT[0])
@@ -378,7 +378,7 @@ namespace ZalnoLin
                                         }
 
                                         // A matched existing activity leaves bAddNewActivity
-                                        // unchanged, so a previous item's value carries over.
+                                        // false, so its materials are not added again.
                                         bFuncionarioActivity = false;
                                         break;
                                     }
@@ -481,7 +481,7 @@ namespace ZalnoLin
                                         rowId += 1;
 
                                         // OIE include only materials (>9000 is a SMT service)
-                                        if (cConversions.sysStringToInt(dtAct["SITLIN"].ToString()) <= 9000)
+                                        if (cConversions.sysStringToInt(dtMat["SMTLIN"].ToString()) <= 9000)
                                         {
                                             bool bIsDispAPV = EtiApp.Tabelas.Artigos.Find(dtMat["SMTART"].ToString()).DispAPV;
                                             bIsServico = EtiApp.Tabelas.Artigos.Find(dtMat["SMTART"].ToString()).Servico;
@@ -546,7 +546,7 @@ namespace ZalnoLin
                                                 Lin.SujeitoRetIRS = EtiApp.Tabelas.Artigos.Find(dtMat["SMTART"].ToString()).RetencaoIRS;
                                                 Lin.TpEntPagador = EtiEnums.TpPagadorOficinas.Cliente;
                                                 Lin.IdActividade = Act.IdNumLinha;
-                                                Lin.IdNumLinha = cConversions.sysStringToInt(dtAct["SITLIN"].ToString());
+                                                Lin.IdNumLinha = iNrMaterial + rowId;
 
                                                 // Warehouse, stock flag and serials or lots apply
                                                 // only to non-service articles.

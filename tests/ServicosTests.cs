@@ -57,6 +57,35 @@ namespace ZalnoLin.Tests
         }
 
         [Fact]
+        public void pServicos_MateriaisNumeradosPorLinhaSemOsServicosDaActividade()
+        {
+            using (Ambiente a = new Ambiente())
+            {
+                a.Sql("insert into SMT (SMTEXR, SMTSER, SMTNDC, SMTLEQ, SMTLIN, SMTART, SMTPUN, SMTQT2) values ('1', 'ORC.A1', '1', 1, 2, 'A1', '10', '1'), ('1', 'ORC.A1', '1', 1, 9001, 'SRV1', '25', '1');");
+                Assert.True(Servico(a), a.Erro);
+                XElement[] l = LinhasDe(Gravado(a), "LinhasMateriais");
+                Assert.Equal("A1:1,A1:2,SRV1:3", string.Join(",", l.Select(x => (string)x.Attribute("CodArtigo") + ":" + (string)x.Attribute("IdNumLinha"))));
+                Assert.Equal("1", (string)l[0].Element("LinhasNrSerie").Element("Item").Attribute("NumLinha"));
+            }
+        }
+
+        [Fact]
+        public void pServicos_ActividadeNovaAntesDeUmaExistenteNaoDuplicaMateriais()
+        {
+            using (Ambiente a = new Ambiente())
+            {
+                a.Sql("update SIT set SITLIN = '5' where SITLIN = '2'; update SMT set SMTLEQ = 5 where SMTLEQ = 2;");
+                Assert.True(Servico(a), a.Erro);
+                a.Sql("insert into SIT (SITEXR, SITSER, SITNDC, SITLIN, SITDSC, SITDTI, SITHRI) values ('1', 'ORC.A1', '1', '7', 'Limpeza', '20260116', '0900');" +
+                      "update SIT set rowid = 100 where SITLIN = '5';");
+                Assert.True(Servico(a), a.Erro);
+                XElement r = Gravado(a);
+                Assert.Equal("1,5,7", string.Join(",", LinhasDe(r, "Actividades").Where(x => (string)x.Attribute("NodoPai") == "1").Select(x => (string)x.Attribute("IdNumLinha")).OrderBy(x => x)));
+                Assert.Equal(2, LinhasDe(r, "LinhasMateriais").Length);
+            }
+        }
+
+        [Fact]
         public void pServicos_CampoDeUtilizadorNoCabecalho()
         {
             using (Ambiente a = new Ambiente())
