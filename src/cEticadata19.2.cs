@@ -162,7 +162,10 @@ namespace ZalnoLin
                     // address with a fixed unloading text. Then, when ACL field 27 is "S", the
                     // alternative address (DCCEMO...) if it differs, otherwise the customer
                     // address. Then, when field 16 is set and field 27 is "N", the additional
-                    // address in ACL fields 15 to 19.
+                    // address in ACL fields 15 to 19. With none of these, the loading date and
+                    // time are the document's own (DCCDTA, DCCHOR).
+                    EtiVendaCab.DataCarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                    EtiVendaCab.HoraCarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
                     if (dtDCC["DCCTIP"].ToString() == "G")
                     {
                         EtiVendaCab.Viatura = dtDCC["DCCVIA"].ToString();
@@ -206,9 +209,8 @@ namespace ZalnoLin
                         EtiVendaCab.DataCarga = cConversions.sysMSSDateToDateTime(cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 21, cStrings.sMSSSEPACL));
                         EtiVendaCab.HoraCarga = cConversions.sysMSSTimeFormated(cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 22, cStrings.sMSSSEPACL), true);
                     }
-                    // Every unloading branch below resets DataCarga and HoraCarga to the
-                    // document's own date and time (DCCDTA, DCCHOR). Any loading date or time set
-                    // above does not survive.
+                    // Every unloading branch below sets the unloading date and time to the
+                    // document's own (DCCDTA, DCCHOR).
                     if (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 27, cStrings.sMSSSEPACL) == "S")
                     {
                         EtiVendaCab.LocalDescarga = cStrings.sysLeft(cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 16, cStrings.sMSSSEPACL) + ", " + cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 18, cStrings.sMSSSEPACL) + ", " + cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 17, cStrings.sMSSSEPACL), 50);
@@ -216,8 +218,8 @@ namespace ZalnoLin
                         EtiVendaCab.DescargaLocalidade = cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 17, cStrings.sMSSSEPACL);
                         EtiVendaCab.DescargaCodigoPostal = cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 18, cStrings.sMSSSEPACL);
                         EtiVendaCab.DescargaCodPais = cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 19, cStrings.sMSSSEPACL);
-                        EtiVendaCab.DataCarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
-                        EtiVendaCab.HoraCarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
+                        EtiVendaCab.DataDescarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                        EtiVendaCab.HoraDescarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
                     }
                     else if (dtDCC["DCCEMO"].ToString() != "" && dtDCC["DCCEMO"].ToString() != dtDCC["DCCMOR"].ToString())
                     {
@@ -226,8 +228,8 @@ namespace ZalnoLin
                         EtiVendaCab.DescargaLocalidade = dtDCC["DCCELO"].ToString();
                         EtiVendaCab.DescargaCodigoPostal = dtDCC["DCCECP"].ToString();
                         EtiVendaCab.DescargaCodPais = dtDCC["DCCEPA"].ToString();
-                        EtiVendaCab.DataCarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
-                        EtiVendaCab.HoraCarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
+                        EtiVendaCab.DataDescarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                        EtiVendaCab.HoraDescarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
                     }
                     else
                     {
@@ -236,8 +238,8 @@ namespace ZalnoLin
                         EtiVendaCab.DescargaLocalidade = dtDCC["DCCLOC"].ToString();
                         EtiVendaCab.DescargaCodigoPostal = dtDCC["DCCCPT"].ToString();
                         EtiVendaCab.DescargaCodPais = dtDCC["DCCPAI"].ToString();
-                        EtiVendaCab.DataCarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
-                        EtiVendaCab.HoraCarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
+                        EtiVendaCab.DataDescarga = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                        EtiVendaCab.HoraDescarga = cConversions.sysMSSTimeFormated(dtDCC["DCCHOR"].ToString(), true);
                     }
 
                     // When DOCArmazem is "2", the source warehouse comes from DCCARO, falling back

@@ -69,6 +69,22 @@ namespace ZalnoLin.Tests
         }
 
         [Fact]
+        public void pDocVenda_CargaNaDataDoACLEDescargaNaDataDoDocumento()
+        {
+            using (Ambiente a = new Ambiente())
+            {
+                string sAcl = Ambiente.Acl(Enumerable.Range(1, 38).Select(i => i == 21 ? "20260109" : i == 22 ? "0800" : i == 27 ? "S" : i == 38 ? "3" : "").ToArray());
+                a.Sql("update DCC set DCCACL = '" + sAcl + "' where DCCTPD = 'FT'");
+                Assert.True(Documento(a, "FT"), a.Erro);
+                XElement c = a.Erp("Vendas", "FAC|2026|A|1").Element("Cab");
+                Assert.Equal(new System.DateTime(2026, 1, 9), (System.DateTime)c.Attribute("DataCarga"));
+                Assert.Equal("08:00:00", (string)c.Attribute("HoraCarga"));
+                Assert.Equal(new System.DateTime(2026, 1, 10), (System.DateTime)c.Attribute("DataDescarga"));
+                Assert.Equal("10:30:00", (string)c.Attribute("HoraDescarga"));
+            }
+        }
+
+        [Fact]
         public void pDocVenda_DocumentoJaExistenteERecusado()
         {
             using (Ambiente a = new Ambiente())

@@ -39,8 +39,10 @@ namespace Eticadata.ERP
         public DateTime DataEntrega { get; set; }
         public DateTime DataVencimento { get; set; }
         public DateTime DataCarga { get; set; }
+        public DateTime DataDescarga { get; set; }
         public string Hora { get; set; } = "";
         public string HoraCarga { get; set; } = "";
+        public string HoraDescarga { get; set; } = "";
         public double DescontoCab { get; set; }
         public double DescontoFin { get; set; }
         public string AbrevSubZona { get; set; } = "";
