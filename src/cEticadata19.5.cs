@@ -351,7 +351,8 @@ namespace ZalnoLin
                     // AlteraArtigo resets those to the item's defaults.
                     Order.AlteraArtigo(iIndexLin, ref sArtigo, ref bAfectaOutrasLinhas, ref bAssociacoesFixas, ref bAssociacoesLivres, ref tpProcuraArt, bVerificaStock, ref bStockDisponivel, ref bFamPararPreco, ref bFamPararQtd);
 
-                    Order.Lines[iIndexLin].TipoLinha = EtiEnums.TpLinha.tpFormula;
+                    if (iArtigoComFormula > 0)
+                        Order.Lines[iIndexLin].TipoLinha = EtiEnums.TpLinha.tpFormula;
 
                     sFieldMedida = "";
                     dMedida1 = 0;

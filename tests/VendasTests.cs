@@ -198,6 +198,7 @@ namespace ZalnoLin.Tests
                 XElement d = a.Erp("EncomendasCli", "ECL|2026|A|1");
                 Assert.Equal("36.9", (string)d.Element("Cab").Attribute("Total"));
                 Assert.Equal("3", (string)LinhasDe(d)[0].Attribute("QuantidadePend"));
+                Assert.Equal("Artigo", (string)LinhasDe(d)[0].Attribute("TipoLinha"));
             }
         }
 
