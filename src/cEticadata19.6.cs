@@ -41,6 +41,8 @@ namespace ZalnoLin
 
             List<camposUtilizador> oCamposUtilizador_DOC_Origem_arr = new List<camposUtilizador>();
             List<camposUtilizador> oCamposUtilizador_REC_arr = new List<camposUtilizador>();
+            bool FinalAliquidacao = false;
+            DataTable DocsAAnular = null;
 
             try
             {
@@ -145,8 +147,6 @@ namespace ZalnoLin
                 for (int x = 0; x < oCamposUtilizador_DOC_Origem_arr.Count; x++)
                     EtiRecCab.set_CampoAdicional(oCamposUtilizador_DOC_Origem_arr[x].sCampo, oCamposUtilizador_DOC_Origem_arr[x].sValue);
 
-                bool FinalAliquidacao = false;
-                DataTable DocsAAnular;
                 DocsAAnular = new DataTable();
                 DocsAAnular.Clear();
                 DocsAAnular.Columns.Add("EXR");
@@ -382,7 +382,7 @@ namespace ZalnoLin
                                 EtiVendaOrigem.AlteraStatusAnulado(true);
                                 EtiApp.Movimentos.MovVendas.Update(ref EtiVendaOrigem, ref FinalAliquidacao, true, EtiEnums.TpLigacaoExtra.ChamadoPorOutraTransacao, "");
                             }
-                            DocsAAnular.Dispose();
+                            DocsAAnular.Clear();
                         }
 
                         throw new Exception(EtiRec.EtiErrorCode + (!string.IsNullOrWhiteSpace(EtiRec.EtiErrorDescription) ? " - " + EtiRec.EtiErrorDescription : ""));
@@ -399,7 +399,7 @@ namespace ZalnoLin
                             EtiVendaOrigem.AlteraStatusAnulado(true);
                             EtiApp.Movimentos.MovVendas.Update(ref EtiVendaOrigem, ref FinalAliquidacao, true, EtiEnums.TpLigacaoExtra.ChamadoPorOutraTransacao, "");
                         }
-                        DocsAAnular.Dispose();
+                        DocsAAnular.Clear();
                     }
 
                     if (EtiRec.EtiErrorCode != "")
@@ -420,7 +420,7 @@ namespace ZalnoLin
                         EtiApp.Movimentos.MovVendas.Update(ref EtiVendaOrigem, ref FinalAliquidacao, true, EtiEnums.TpLigacaoExtra.ChamadoPorOutraTransacao, "");
                     }
 
-                    DocsAAnular.Dispose();
+                    DocsAAnular.Clear();
                 }
                 // Runs only after a successful update and after the origin documents have been
                 // restored to cancelled, so the document that reaches the limit is fully posted
@@ -432,6 +432,18 @@ namespace ZalnoLin
             catch (Exception exc)
             {
                 sMsg = exc.Message;
+                // A failure before the restores above (a later line or payment) cancels the
+                // reactivated origin documents again; the restores above leave no rows.
+                if (DocsAAnular != null && DocsAAnular.Rows.Count > 0)
+                {
+                    foreach (DataRow dr in DocsAAnular.Rows)
+                    {
+                        EtiVendaOrigem = EtiApp.Movimentos.MovVendas.Find(dr["TPD"].ToString(), dr["EXR"].ToString(), cConversions.sysStringToInt(dr["NDC"].ToString()), dr["SER"].ToString());
+                        EtiVendaOrigem.Cabecalho.Anulado = true;
+                        EtiVendaOrigem.AlteraStatusAnulado(true);
+                        EtiApp.Movimentos.MovVendas.Update(ref EtiVendaOrigem, ref FinalAliquidacao, true, EtiEnums.TpLigacaoExtra.ChamadoPorOutraTransacao, "");
+                    }
+                }
             }
             finally { 
                 // Clears the shared document objects so the next call starts from fresh instances.

@@ -100,8 +100,12 @@ namespace ZalnoLin.Tests
         {
             using (Ambiente a = new Ambiente())
             {
-                a.Sql("update DCC set DCCANU = 'S' where DCCTPD = 'FT'");
+                a.Sql("update DCC set DCCANU = 'S' where DCCTPD = 'FT';" +
+                      "insert into RCL (RCLTPD, RCLSER, RCLNDC, RCLDOT, RCLDOS, RCLDON, RCLDOE, RCLDDO, RCLVLO, RCLVLR) values ('RC', 'A', '1', 'FT', 'A', '9', '2026', '20260110', '5', '5');");
                 Assert.True(Documento(a, "FT"), a.Erro);
+                Assert.False(Recibo(a));
+                Assert.Equal("True", (string)a.Erp("Vendas", "FAC|2026|A|1").Element("Cab").Attribute("Anulado"));
+                a.Sql("delete from RCL where RCLDON = '9'");
                 Assert.True(Recibo(a), a.Erro);
                 Assert.NotNull(Gravado(a));
                 Assert.Equal("True", (string)a.Erp("Vendas", "FAC|2026|A|1").Element("Cab").Attribute("Anulado"));
