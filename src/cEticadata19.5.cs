@@ -830,10 +830,10 @@ namespace ZalnoLin
                 // como o Import Do MSS não faz i eliminado, compensa-se com a linha de acerto.
                 dDiferencaTotais = 0;
                 // The ERP total is compared with the total captured on the source document. When
-                // they differ, the gap is rounded to 2 decimals and either absorbed by an
-                // adjustment line or the import fails. Example: source 100.00 and ERP 99.98 give a
-                // difference of +0.02.
-                if (orderHeader.Total != MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()))
+                // they differ by a cent or more, the gap is rounded to 2 decimals and either
+                // absorbed by an adjustment line or the import fails. Example: source 100.00 and
+                // ERP 99.98 give a difference of +0.02.
+                if (Math.Round(MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()) - orderHeader.Total, 2) != 0)
                 {
                     dDiferencaTotais = Math.Round(MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()) - orderHeader.Total, 2);
 

@@ -369,9 +369,9 @@ namespace ZalnoLin
                 }
                 supplierOrder.CalculaTotais();
                 double dDiferenca = 0;
-                // Compares to DCCTDC exactly, but the gap is rounded to 2 decimals. E.g. 100.00
+                // Compares to DCCTDC to the cent, the gap rounded to 2 decimals. E.g. 100.00
                 // expected against 99.97 gives 0.03, which is added as a positive line of 0.03.
-                if (supplierOrderHeader.Total != MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()))
+                if (Math.Round(MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()) - supplierOrderHeader.Total, 2) != 0)
                 {
                     dDiferenca = Math.Round((MSSDUtils.cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()) - supplierOrderHeader.Total), 2);
 

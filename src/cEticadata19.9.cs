@@ -330,7 +330,7 @@ namespace ZalnoLin
                     // and the rounding-line option is on, a miscellaneous adjustment line absorbs
                     // it. Example: mobile total 100.00, ERP 99.98 gives a difference of 0.02 and a
                     // line of +0.02. Otherwise the document is rejected.
-                    if (EtiCompraCab.Total != cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()))
+                    if (Math.Round(cConversions.sysStringToDouble(dtDCC["DCCTDC"].ToString()) - EtiCompraCab.Total, 2) != 0)
                     {
                         
                         // Rounded to two decimals so floating residue such as 0.0199999 compares

@@ -15,6 +15,7 @@ namespace ZalnoLin.Tests
             using (Ambiente a = new Ambiente())
             {
                 Assert.True(Documento(a, "CP"), a.Erro);
+                a.Sql("update DCC set DCCTDC = '36.900000000000006' where DCCTPD = 'CP'");
                 Assert.True(Documento(a, "CP"), a.Erro);
                 XElement d = a.Erp("Compras", "VFA|2026|A|1");
                 Assert.Equal("36.9", (string)d.Element("Cab").Attribute("Total"));
@@ -69,9 +70,11 @@ namespace ZalnoLin.Tests
         {
             using (Ambiente a = new Ambiente())
             {
+                a.Sql("update DCC set DCCTDC = '73.80000000000001' where DCCTPD = 'EF'");
                 Assert.True(Documento(a, "EF"), a.Erro);
                 XElement d = a.Erp("EncomendasFor", "EFO|2026|A|1");
                 Assert.Equal("73.8", (string)d.Element("Cab").Attribute("Total"));
+                Assert.Single(LinhasDe(d));
                 Assert.Equal("LF1", (string)LinhasDe(d)[0].Attribute("Lote"));
             }
         }
