@@ -33,6 +33,8 @@ namespace ZalnoLin
 
                 if (dtCombustivel != null && dtCombustivel.Rows.Count > 0)
                 {
+                    // A category's ISP lines are added once, for the first of its rows.
+                    HashSet<string> hsCategorias = new HashSet<string>();
                     foreach (DataRow dtrowt in dtCombustivel.Rows)
                     {
                         var agrupado = dtDCL.Where(x => x.Field<string>("DCLSU4") == dtrowt[0].ToString())
@@ -48,18 +50,18 @@ namespace ZalnoLin
                                                 TOTAL = g.Sum(x => x.DCLQTM * x.DCLSU8 * x.DCLSU9)
                                             }).ToList();
 
-                        EtiVenda.AddISPLines(
-                                new List<EC748.CombustiveisInfConsumidor.Models.ISPCombustivel>()
-                                {
+                        if (hsCategorias.Add(dtrowt[0].ToString()))
+                            EtiVenda.AddISPLines(
+                                agrupado.Select(g =>
                                         new EC748.CombustiveisInfConsumidor.Models.ISPCombustivel() {
-                                            ISPCateg         = agrupado[0].Key.DCLSU4,
-                                            ISPTaxa          = Convert.ToDouble(agrupado[0].Key.DCLSU9),
+                                            ISPCateg         = g.Key.DCLSU4,
+                                            ISPTaxa          = Convert.ToDouble(g.Key.DCLSU9),
                                             ISPUnid          = cConversions.sysStringToDouble(dtrowt[2].ToString()),
-                                            Quantidade       = Convert.ToDouble(agrupado[0].QTD),
-                                            TaxaCalculada    = Convert.ToDouble(agrupado[0].TOTAL),
+                                            Quantidade       = Convert.ToDouble(g.QTD),
+                                            TaxaCalculada    = Convert.ToDouble(g.TOTAL),
                                             TipoComb         = dtrowt[3].ToString()
                                         }
-                                });
+                                ).ToList());
 
                         EtiVenda.AddISPInfoLines(
                             new List<EC748.CombustiveisInfConsumidor.Models.ISPCombustivelInfo>()

@@ -144,13 +144,13 @@ namespace ZalnoLin.Tests
         {
             using (Ambiente a = new Ambiente())
             {
-                a.Sql("insert into Tbl_Gce_Artigos_Combustiveis values ('A1', 'GAS', 0.5, 1, 'Gasóleo', 'g/MJ', 90, 93, '27101943', 7, 0.01);" +
-                      "update DCL set DCLSU4 = 'GAS', DCLSU9 = 0.5, DCLQTM = 2, DCLSU8 = 1 where DCLTPD = 'FT' and DCLLIN = '1';");
+                a.Sql("insert into Tbl_Gce_Artigos_Combustiveis values ('A1', 'GAS', 0.5, 1, 'Gasóleo', 'g/MJ', 90, 93, '27101943', 7, 0.01), ('B2', 'GAS', 0.5, 1, 'Gasóleo', 'g/MJ', 80, 93, '27101944', 7, 0.01);" +
+                      "update DCL set DCLSU4 = 'GAS', DCLSU9 = 0.5, DCLQTM = 2, DCLSU8 = 1 where DCLTPD = 'FT' and DCLLIN = '1';" +
+                      "update DCL set DCLSU4 = 'GAS', DCLSU9 = 0.6, DCLQTM = 1, DCLSU8 = 1 where DCLTPD = 'FT' and DCLLIN = '2';");
                 Assert.True(Documento(a, "FT"), a.Erro);
                 XElement d = a.Erp("Vendas", "FAC|2026|A|1");
-                XElement isp = LinhasDe(d, "LinhasISP").Single();
-                Assert.Equal("GAS:2:1", (string)isp.Attribute("ISPCateg") + ":" + (string)isp.Attribute("Quantidade") + ":" + (string)isp.Attribute("TaxaCalculada"));
-                Assert.Equal("27101943", (string)LinhasDe(d, "LinhasISPInfo").Single().Attribute("ISPNomenclatura"));
+                Assert.Equal("GAS:0.5:2:1,GAS:0.6:1:0.6", string.Join(",", LinhasDe(d, "LinhasISP").Select(x => string.Join(":", new[] { "ISPCateg", "ISPTaxa", "Quantidade", "TaxaCalculada" }.Select(s => (string)x.Attribute(s))))));
+                Assert.Equal("27101943,27101944", string.Join(",", LinhasDe(d, "LinhasISPInfo").Select(x => (string)x.Attribute("ISPNomenclatura")).OrderBy(x => x)));
             }
         }
 
