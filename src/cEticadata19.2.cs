@@ -548,11 +548,12 @@ namespace ZalnoLin
                                         }
                                     }
                                 }
-                                // The lot quantities must add up exactly to the line's DCLQTD.
+                                // The lot quantities must add up to the line's DCLQTD, to 6
+                                // decimals so that floating residue in the sum does not count.
                                 // With one lot, its quantity must equal the line quantity. With
                                 // several lots, their sum must. This check is skipped when no lot
                                 // rows match the line.
-                                if (dQtdLote != cConversions.sysStringToDouble(dtLin["DCLQTD"].ToString()))
+                                if (Math.Round(dQtdLote - cConversions.sysStringToDouble(dtLin["DCLQTD"].ToString()), 6) != 0)
                                 {
                                     throw (new Exception("Erro de configurações do MSS - Quantidade do lote diferente da quantidade da linha, deve ter configurado no separador stock do documento o parametro 'Controla stock em lotes' = Sim"));
                                 }

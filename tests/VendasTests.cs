@@ -127,14 +127,15 @@ namespace ZalnoLin.Tests
         {
             using (Ambiente a = new Ambiente())
             {
-                a.Sql("update DCT set DCTQTD = '1'; insert into DCT (DCTEXR, DCTTPD, DCTSER, DCTNDC, DCTLIN, DCTLOT, DCTQTD, DCTDVL) values ('2026', 'FT', 'A', '1', '1', 'L2', '1', '20271231');");
+                a.Sql("update DCT set DCTQTD = '0.1'; insert into DCT (DCTEXR, DCTTPD, DCTSER, DCTNDC, DCTLIN, DCTLOT, DCTQTD, DCTDVL) values ('2026', 'FT', 'A', '1', '1', 'L2', '0.2', '20271231');" +
+                      "update DCL set DCLQTD = '0.3' where DCLTPD = 'FT' and DCLLIN = '1'; update DCC set DCCTDC = '22.4' where DCCTPD = 'FT';");
                 Assert.False(Documento(a, "FT"));
                 Assert.StartsWith("Erro de configurações do MSS, deve ter configurado", a.Erro);
                 a.Par("CFGUmLoteLinha", "1");
                 a.Par("CFGCriaLoteDoc", "1");
                 Assert.True(Documento(a, "FT"), a.Erro);
                 XElement[] l = LinhasDe(a.Erp("Vendas", "FAC|2026|A|1"));
-                Assert.Equal(new[] { "A1:L1:1", "A1:L2:1", "B2::1" }, l.Select(x => (string)x.Attribute("CodArtigo") + ":" + (string)x.Attribute("Lote") + ":" + (string)x.Attribute("Quantidade")));
+                Assert.Equal(new[] { "A1:L1:0.1", "A1:L2:0.2", "B2::1" }, l.Select(x => (string)x.Attribute("CodArtigo") + ":" + (string)x.Attribute("Lote") + ":" + (string)x.Attribute("Quantidade")));
                 Assert.NotNull(a.Erp("Lotes", "A1|L2"));
             }
         }
