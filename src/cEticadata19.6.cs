@@ -730,15 +730,17 @@ namespace ZalnoLin
         public static void pRestartAPI(out string sMsg)
         {
             sMsg = "";
-            // Restarts only when the counter equals the limit exactly. The counter is reset to 0
-            // by pInitAPI, so a session is rebuilt after every CFGNumDocsCacheETI documents. A
-            // limit of 0 or less turns restarting off.
-            if (iTotalDocsCache > 0 && iTotalDocs == iTotalDocsCache)
+            // Restarts once the counter reaches the limit; a document that failed at the limit
+            // leaves the restart to the next one. The counter is reset to 0 by pInitAPI, so a
+            // session is rebuilt after every CFGNumDocsCacheETI documents. A limit of 0 or less
+            // turns restarting off.
+            if (iTotalDocsCache > 0 && iTotalDocs >= iTotalDocsCache)
             {
                 pDisposeAPI();
                 // The restart always opens the general section from CFGSeccaoGeral, not the
                 // section the session was first opened with.
-                pInitAPI(cDatabase.pGetParValue("CFGSeccaoGeral"), out sMsg);
+                if (!pInitAPI(cDatabase.pGetParValue("CFGSeccaoGeral"), out sMsg) && sMsg == "")
+                    sMsg = "Erro a reiniciar API";
                 if (sMsg != "")
                     throw new Exception(sMsg);
             }

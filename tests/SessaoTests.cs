@@ -92,6 +92,21 @@ namespace ZalnoLin.Tests
         }
 
         [Fact]
+        public void pRestartAPI_UmRegistoFalhadoNoLimiteReiniciaNoSeguinte()
+        {
+            using (Ambiente a = new Ambiente(bAbrir: false))
+            {
+                a.Par("CFGNumDocsCacheETI", "1");
+                a.Par("CFGSeccaoGeral", "ZZ");
+                a.Abre("A");
+                a.Sql("delete from CNT; insert into CNT (CNTCID, CNTCLI, CNTNOM) values ('1', '1', '')");
+                Assert.False(cEticadata19.pContactos(a.Linha("CNT"), "", out a.Erro));
+                Assert.False(Contacto(a, "2"));
+                Assert.Equal("Secção Eticadata inválida", a.Erro);
+            }
+        }
+
+        [Fact]
         public void pRestartAPI_OQueFoiGravadoContinuaDepoisDoReinicio()
         {
             using (Ambiente a = new Ambiente(bAbrir: false))
