@@ -490,11 +490,11 @@ namespace ZalnoLin
                 EtiDespesa.AbrevMoeda = sMoeda;
                 EtiDespesa.Cambio = 1;
                 EtiDespesa.DataMov = cConversions.sysMSSDateToDateTime(dtDPS["DPSDTA"].ToString());
-                // A movement dated after today gets a value date of 31 December of the exercise
-                // code built above.
+                // A movement dated after today gets a value date of 31 December of its own year,
+                // the year of the exercise code built above.
                 if (cConversions.sysMSSDateToDateTime(dtDPS["DPSDTA"].ToString()) > DateTime.Now)
                 {
-                    EtiDespesa.DataValor = cConversions.sysMSSDateToDateTime(sExercicioEti + "-12-31");
+                    EtiDespesa.DataValor = cConversions.sysMSSDateToDateTime(cStrings.sysLeft(dtDPS["DPSDTA"].ToString(), 4) + "1231");
                 }
                 else
                 {

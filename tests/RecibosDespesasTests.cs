@@ -132,6 +132,11 @@ namespace ZalnoLin.Tests
                 Assert.True(cEticadata19.pDespesa(a.Linha("DPS"), a.Vendedor, "EUR", "", out a.Erro), a.Erro);
                 XElement m = a.Erp("MovTesReais", "1");
                 Assert.Equal("-1|CX|15.5|50|D / 1", string.Join("|", new[] { "TpSinal", "CodigoContaTes", "Valor", "CodigoEntidade", "Documento" }.Select(s => (string)m.Attribute(s))));
+                Assert.Equal(new System.DateTime(2026, 1, 11), (System.DateTime)m.Attribute("DataValor"));
+                int iAno = System.DateTime.Today.Year + 1;
+                a.Sql("update DPS set DPSDTA = '" + iAno + "0301'");
+                Assert.True(cEticadata19.pDespesa(a.Linha("DPS"), a.Vendedor, "EUR", "", out a.Erro), a.Erro);
+                Assert.Equal(new System.DateTime(iAno, 12, 31), (System.DateTime)a.Erp("MovTesReais", "2").Attribute("DataValor"));
             }
         }
 
