@@ -116,9 +116,9 @@ namespace ZalnoLin
 
                         if (dtParamsMST != null)
                         {
-                            // Only the first row is read, so a terminal with no DVS row fails here
-                            // with an indexing exception.
-                            sInfo = dtParamsMST.Rows[0][0].ToString();
+                            // Only the first row is read; a terminal with no DVS row applies the
+                            // discount to the total.
+                            sInfo = dtParamsMST.Rows.Count > 0 ? dtParamsMST.Rows[0][0].ToString() : "";
                             if (sInfo == "S")
                             {
                                 EtiRecCab.TpCalcular = 1; // Impostos Incluídos - Aplica o desconto no Valor sem IVA

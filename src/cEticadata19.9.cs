@@ -445,6 +445,8 @@ namespace ZalnoLin
                                 }
                             }
                             ltCamposUtiPag = pPreencheCamposUtilizador(dtPag, "DCP", sMSSProductVersion, out sMsg);
+                            if (sMsg != "")
+                                throw new Exception("Erro Campos de Utilizador: " + sMsg);
 
                             for (i = 0; i < ltCamposUtiPag.Count; i++)
                             {
