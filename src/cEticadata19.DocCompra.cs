@@ -22,11 +22,11 @@ namespace ZalnoLin
         /// </summary>
         public static bool pDocCompra(DataRow dtDCC, DataRow[] dtDCL, DataTable dtDCT, DataTable dtDCG, DataRow[] dtDCP, DataRow drCurrentSalesman, string sMSSProductVersion, out string sMsg)
         {
-            DataRow dtVLO = null;
-            string sCodEx, sCodCGP = "";
-            string sCodTDocERP = "", sCodTMovERP = ""; ;
-            bool bHasUltimoPreco = false;
-            string sCodArmazem = "";
+            DataRow drDCT = null;
+            string sCodEx, sDocsRef = "";
+            string sIdCabs = "", sIdDocs = "";
+            bool bAddDescEncomenda = false;
+            string sDocOrigem = "";
             int i;
 
             sMsg = "";
@@ -145,10 +145,10 @@ namespace ZalnoLin
                         }
                     }
 
-                    bool bNaoGerStk = false;
+                    bool bDocEntregaGUIC = false;
                     if (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 26, cStrings.sMSSSEPACL) == "S")
                     {
-                        bNaoGerStk = true;
+                        bDocEntregaGUIC = true;
                     }
 
                     if (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 13, cStrings.sMSSSEPACL) != "")
@@ -261,7 +261,7 @@ namespace ZalnoLin
                     // which is allowed only when the one-lot-per-line setting is on.
                     foreach (DataRow dtLin in dtDCL)
                     {
-                        dtVLO = null;
+                        drDCT = null;
                         if (dtDCT != null)
                         {
                             drExtra = dtDCT.Select(string.Format(sWhereLin, dtLin["DCLEXR"].ToString(), dtLin["DCLTPD"].ToString(), dtLin["DCLSER"].ToString(), dtLin["DCLNDC"].ToString(), dtLin["DCLLIN"].ToString()));
@@ -270,12 +270,12 @@ namespace ZalnoLin
                             {
                                 if (drExtra.Length == 1)
                                 {
-                                    dtVLO = drExtra[0];
+                                    drDCT = drExtra[0];
                                     #region linha doc Compra
-                                    // The line counter and the shared codes, warehouse and
-                                    // last-price flag are passed by reference so they carry over
-                                    // from line to line.
-                                    pAddLinhaCompra(dtDCC, dtLin, dtVLO, drTpDoc, drCurrentSalesman, bNaoGerStk, ref lin, ref sCodTDocERP, ref sCodTMovERP, ref sCodCGP, ref sCodArmazem, ref bHasUltimoPreco, sMSSProductVersion);
+                                    // The line counter, the pre-sale references, the origin
+                                    // document and the order flag are passed by reference so they
+                                    // carry over from line to line.
+                                    pAddLinhaCompra(dtDCC, dtLin, drDCT, drTpDoc, drCurrentSalesman, bDocEntregaGUIC, ref lin, ref sIdCabs, ref sIdDocs, ref sDocsRef, ref sDocOrigem, ref bAddDescEncomenda, sMSSProductVersion);
                                     #endregion linha doc Compra
                                 }
                                 else if (drExtra.Length > 1)
@@ -287,7 +287,7 @@ namespace ZalnoLin
                                     foreach (DataRow dtrExtra in drExtra)
                                     {
                                         #region linha doc Compra
-                                        pAddLinhaCompra(dtDCC, dtLin, dtrExtra, drTpDoc, drCurrentSalesman, bNaoGerStk, ref lin, ref sCodTDocERP, ref sCodTMovERP, ref sCodCGP, ref sCodArmazem, ref bHasUltimoPreco, sMSSProductVersion);
+                                        pAddLinhaCompra(dtDCC, dtLin, dtrExtra, drTpDoc, drCurrentSalesman, bDocEntregaGUIC, ref lin, ref sIdCabs, ref sIdDocs, ref sDocsRef, ref sDocOrigem, ref bAddDescEncomenda, sMSSProductVersion);
                                         #endregion linha doc Compra
                                     }
                                 }
@@ -295,21 +295,21 @@ namespace ZalnoLin
                             else
                             {
                                 #region linha doc Compra
-                                pAddLinhaCompra(dtDCC, dtLin, dtVLO, drTpDoc, drCurrentSalesman, bNaoGerStk, ref lin, ref sCodTDocERP, ref sCodTMovERP, ref sCodCGP, ref sCodArmazem, ref bHasUltimoPreco, sMSSProductVersion);
+                                pAddLinhaCompra(dtDCC, dtLin, drDCT, drTpDoc, drCurrentSalesman, bDocEntregaGUIC, ref lin, ref sIdCabs, ref sIdDocs, ref sDocsRef, ref sDocOrigem, ref bAddDescEncomenda, sMSSProductVersion);
                                 #endregion linha doc Compra
                             }
                         }
                         else
                         {
                             #region linha doc Compra
-                            pAddLinhaCompra(dtDCC, dtLin, dtVLO, drTpDoc, drCurrentSalesman, bNaoGerStk, ref lin, ref sCodTDocERP, ref sCodTMovERP, ref sCodCGP, ref sCodArmazem, ref bHasUltimoPreco, sMSSProductVersion);
+                            pAddLinhaCompra(dtDCC, dtLin, drDCT, drTpDoc, drCurrentSalesman, bDocEntregaGUIC, ref lin, ref sIdCabs, ref sIdDocs, ref sDocsRef, ref sDocOrigem, ref bAddDescEncomenda, sMSSProductVersion);
                             #endregion linha doc Compra
                         }
                     }
 
-                    // When any line set the last-price flag, a non-stock text line is appended
+                    // When any line set the order flag, a non-stock text line is appended
                     // that refers to the order's section, exercise, type and number.
-                    if (bHasUltimoPreco)
+                    if (bAddDescEncomenda)
                     {
                         lin++;
                         EtiCompra.AddLin(ref lin);

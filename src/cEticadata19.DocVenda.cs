@@ -36,7 +36,7 @@ namespace ZalnoLin
             DataRow drDCT = null;
             int iIndex = 0;
             string sExercicio, sIdCabs = "", sCabsPVA = "", sDocsPVA = "", sXML = "";
-            int iIVATotal = 0;
+            int iLinhaPag = 0;
             bool bItensRappel = false;
 
             string strTmp = "";
@@ -52,7 +52,7 @@ namespace ZalnoLin
             Company = EtiApp.ActiveEmpresa;
 
             String strEnc = "";
-            bool bConsumidor_Final = false;
+            bool bDocEntregaGUIC = false;
 
             try
             {
@@ -261,7 +261,7 @@ namespace ZalnoLin
                     {
                         EtiVendaCab.ArmazemOrigem = cStrings.sysExtractString(drCurrentSalesman["USRACL"].ToString(), 3, cStrings.sMSSSEPACL);
                     }
-                    bConsumidor_Final = (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 26, cStrings.sMSSSEPACL) == "S");
+                    bDocEntregaGUIC = (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 26, cStrings.sMSSSEPACL) == "S");
 
                     if (cStrings.sysExtractString(dtDCC["DCCACL"].ToString(), 13, cStrings.sMSSSEPACL) != "")
                     {
@@ -494,7 +494,7 @@ namespace ZalnoLin
                                         drDCT,
                                         drDoc,
                                         drCurrentSalesman,
-                                        bConsumidor_Final,
+                                        bDocEntregaGUIC,
                                         ref iLinha,
                                         ref sIdCabs,
                                         ref sDocsPVA,
@@ -530,7 +530,7 @@ namespace ZalnoLin
                                                 rtmpDCT1,
                                                 drDoc,
                                                 drCurrentSalesman,
-                                                bConsumidor_Final,
+                                                bDocEntregaGUIC,
                                                 ref iLinha,
                                                 ref sIdCabs,
                                                 ref sDocsPVA,
@@ -566,7 +566,7 @@ namespace ZalnoLin
                                     drDCT,
                                     drDoc,
                                     drCurrentSalesman,
-                                    bConsumidor_Final,
+                                    bDocEntregaGUIC,
                                     ref iLinha,
                                     ref sIdCabs,
                                     ref sDocsPVA,
@@ -590,7 +590,7 @@ namespace ZalnoLin
                                     drDCT,
                                     drDoc,
                                     drCurrentSalesman,
-                                    bConsumidor_Final,
+                                    bDocEntregaGUIC,
                                     ref iLinha,
                                     ref sIdCabs,
                                     ref sDocsPVA,
@@ -687,7 +687,7 @@ namespace ZalnoLin
                     }
 
                     // Pagamentos
-                    iIVATotal = 1;
+                    iLinhaPag = 1;
                     if (dtDCP != null && dtDCP.Length != 0)
                     {
                         if (!EtiVendaCab.IsNew)
@@ -698,13 +698,13 @@ namespace ZalnoLin
 
                         foreach (DataRow drDCP in dtDCP)
                         {
-                            if (iIVATotal > 1)
+                            if (iLinhaPag > 1)
                             {
-                                EtiVenda.AddLinPag(ref iIVATotal);
+                                EtiVenda.AddLinPag(ref iLinhaPag);
                             }
 
-                            EtiVenda.LinhaPag(iIVATotal).AbrevTpMovPagTes = drDCP["DCPTIP"].ToString();
-                            EtiVenda.LinhaPag(iIVATotal).DataMov = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                            EtiVenda.LinhaPag(iLinhaPag).AbrevTpMovPagTes = drDCP["DCPTIP"].ToString();
+                            EtiVenda.LinhaPag(iLinhaPag).DataMov = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
 
                             #region Registo Cheque
                             // The payment kind follows the amounts: a cheque when DCPVLC > 0,
@@ -715,21 +715,21 @@ namespace ZalnoLin
                             {
                                 if (drCurrentSalesman["USRCaixa"].ToString() != "")
                                 {
-                                    EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
+                                    EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
                                 }
                                 else
                                 {
-                                    EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRContaCheque"].ToString();
+                                    EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRContaCheque"].ToString();
                                 }
-                                EtiVenda.LinhaPag(iIVATotal).AbrevBanco = drDCP["DCPBAN"].ToString();
+                                EtiVenda.LinhaPag(iLinhaPag).AbrevBanco = drDCP["DCPBAN"].ToString();
 
                                 if (drDCP["DCPDTC"].ToString() != "")
                                 {
-                                    EtiVenda.LinhaPag(iIVATotal).DataValor = cConversions.sysMSSDateToDateTime(drDCP["DCPDTC"].ToString());
+                                    EtiVenda.LinhaPag(iLinhaPag).DataValor = cConversions.sysMSSDateToDateTime(drDCP["DCPDTC"].ToString());
                                 }
 
-                                EtiVenda.LinhaPag(iIVATotal).Documento = drDCP["DCPNMC"].ToString();
-                                EtiVenda.LinhaPag(iIVATotal).Valor = cConversions.sysStringToDouble(drDCP["DCPVLC"].ToString());
+                                EtiVenda.LinhaPag(iLinhaPag).Documento = drDCP["DCPNMC"].ToString();
+                                EtiVenda.LinhaPag(iLinhaPag).Valor = cConversions.sysStringToDouble(drDCP["DCPVLC"].ToString());
                             }
                             #endregion
                             #region Registo Dinheiro
@@ -737,31 +737,31 @@ namespace ZalnoLin
                             {
                                 // DataValor for cash and other payments is the document date. For
                                 // cheques it is DCPDTC, and it is set only when DCPDTC is present.
-                                EtiVenda.LinhaPag(iIVATotal).DataValor = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
+                                EtiVenda.LinhaPag(iLinhaPag).DataValor = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
 
                                 if (cConversions.sysStringToDouble(drDCP["DCPVLD"].ToString()) > 0)
                                 {
                                     if (drCurrentSalesman["USRCaixa"].ToString() != "")
                                     {
-                                        EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
+                                        EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
                                     }
                                     else
                                     {
-                                        EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRContaNumer"].ToString();
+                                        EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRContaNumer"].ToString();
                                     }
-                                    EtiVenda.LinhaPag(iIVATotal).Valor = cConversions.sysStringToDouble(drDCP["DCPVLD"].ToString());
+                                    EtiVenda.LinhaPag(iLinhaPag).Valor = cConversions.sysStringToDouble(drDCP["DCPVLD"].ToString());
                                 }
                                 else
                                 {
                                     if (drCurrentSalesman["USRCaixa"].ToString() != "")
                                     {
-                                        EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
+                                        EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRCaixa"].ToString();
                                     }
                                     else
                                     {
-                                        EtiVenda.LinhaPag(iIVATotal).CodContaTes = drCurrentSalesman["USRContaOutros"].ToString();
+                                        EtiVenda.LinhaPag(iLinhaPag).CodContaTes = drCurrentSalesman["USRContaOutros"].ToString();
                                     }
-                                    EtiVenda.LinhaPag(iIVATotal).Valor = cConversions.sysStringToDouble(drDCP["DCPVLO"].ToString());
+                                    EtiVenda.LinhaPag(iLinhaPag).Valor = cConversions.sysStringToDouble(drDCP["DCPVLO"].ToString());
                                 }
                             }
                             #endregion
@@ -776,10 +776,10 @@ namespace ZalnoLin
                             {
                                 // The extra-field index comes from sIndica converted to a short,
                                 // not from the field name used for the header.
-                                EtiVenda.LinhaPag(iIVATotal).set_CampoAdicional((short)cConversions.sysStringToInt(dcp[iCampoAdicional].sIndica), dcp[iCampoAdicional].sValue);
+                                EtiVenda.LinhaPag(iLinhaPag).set_CampoAdicional((short)cConversions.sysStringToInt(dcp[iCampoAdicional].sIndica), dcp[iCampoAdicional].sValue);
                             }
 
-                            iIVATotal++;
+                            iLinhaPag++;
                         }
 
                         // Payment totals are recalculated once, after all payment lines are in

@@ -23,7 +23,7 @@ namespace ZalnoLin
                                             DataRow dtLote, DataRow CurrentDocument, DataRow drCurrentSalesman,
                                             bool bDocEntregaGUIC, ref int iLinha, ref string sIdCabs, ref string sIdDocs, ref string sDocsRef, ref string sDocOrigem, ref bool bAddDescEncomenda, string sMSSProductVersion)
         {
-            string sQry = "";
+            string sMsg = "";
             double fQtd;
             EtiEnums.TpProcuraArtigo TipoProcura = EtiEnums.TpProcuraArtigo.ByCode;
             string sArmazem = "";
@@ -130,9 +130,9 @@ namespace ZalnoLin
             {
                 // The origin document is searched by its own code first and then by ERP code; the
                 // row found is not used later in this method.
-                DataRow drDocCab = cDriver.pGetDocumentByMSSCode(dtLinha["DCLOTP"].ToString(), out sQry);
+                DataRow drDocCab = cDriver.pGetDocumentByMSSCode(dtLinha["DCLOTP"].ToString(), out sMsg);
                 if (drDocCab == null)
-                    drDocCab = cDriver.pGetDocumentByERPCode(dtLinha["DCLOTP"].ToString(), out sQry);
+                    drDocCab = cDriver.pGetDocumentByERPCode(dtLinha["DCLOTP"].ToString(), out sMsg);
             }
             // The salesman's location is only set when the warehouse generates locations.
             if (EtiCompra.Lines[iLinha].ArmGeraLocalizacoes)
@@ -176,11 +176,11 @@ namespace ZalnoLin
             if (cDatabase.pGetParValue("CFGCmpAdiDCTSU3") != "" && dtLote != null && cStrings.sysExtractString(dtLote["DCTACL"].ToString(), 4, cStrings.sMSSSEPACL) != "")
                 EtiCompra.Lines[iLinha].set_CampoAdicional(short.Parse(cDatabase.pGetParValue("CFGCmpAdiDCTSU3")), cStrings.sysExtractString(dtLote["DCTACL"].ToString(), 4, cStrings.sMSSSEPACL));
 
-            // The user-field loader reports errors through sQry. A non-empty sQry aborts the line
+            // The user-field loader reports errors through sMsg. A non-empty sMsg aborts the line
             // with an exception, after its other fields have already been set.
-            cmpUser = pPreencheCamposUtilizador(dtLinha, "DCL", sMSSProductVersion, out sQry);
-            if (sQry != "")
-                throw new Exception("Erro Campos de Utilizador: " + sQry);
+            cmpUser = pPreencheCamposUtilizador(dtLinha, "DCL", sMSSProductVersion, out sMsg);
+            if (sMsg != "")
+                throw new Exception("Erro Campos de Utilizador: " + sMsg);
             for (int i = 0; i < cmpUser.Count; i++)
                 EtiCompra.Lines[iLinha].set_CampoAdicional((short)cConversions.sysStringToInt(cmpUser[i].sIndica), cmpUser[i].sValue);
 
@@ -188,9 +188,9 @@ namespace ZalnoLin
             // use the same index.
             if (dtLote != null)
             {
-                cmpUser = pPreencheCamposUtilizador(dtLote, "DCT", sMSSProductVersion, out sQry);
-                if (sQry != "")
-                    throw new Exception("Erro Campos de Utilizador: " + sQry);
+                cmpUser = pPreencheCamposUtilizador(dtLote, "DCT", sMSSProductVersion, out sMsg);
+                if (sMsg != "")
+                    throw new Exception("Erro Campos de Utilizador: " + sMsg);
                 for (int i = 0; i < cmpUser.Count; i++)
                     EtiCompra.Lines[iLinha].set_CampoAdicional((short)cConversions.sysStringToInt(cmpUser[i].sIndica), cmpUser[i].sValue);
 
