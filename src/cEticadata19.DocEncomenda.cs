@@ -28,8 +28,8 @@ namespace ZalnoLin
             sMsg = "";
 
             string sExercicio;
-            string sUpdPartFilter;
-            double dPriceLin;
+            string sFiltro;
+            double dDesconto1;
             DataRow[] dtrDCT;
             double dQuantity;
             int iWrongFormulaCase;
@@ -264,7 +264,7 @@ namespace ZalnoLin
 
                 // This filter matches a lot row to its order line by year, type, series, number
                 // and line. Values are inserted with no quote escaping.
-                sUpdPartFilter = "DCTEXR = '{0}' AND DCTTPD = '{1}' AND DCTSER = '{2}' AND DCTNDC = '{3}' AND DCTLIN = '{4}'";
+                sFiltro = "DCTEXR = '{0}' AND DCTTPD = '{1}' AND DCTSER = '{2}' AND DCTNDC = '{3}' AND DCTLIN = '{4}'";
                 iIndexLin = 0;
                 foreach (DataRow dtrDCL in dtDCL)
                 {
@@ -279,7 +279,7 @@ namespace ZalnoLin
 
                     if (dtDCT != null)
                     {
-                        dtrDCT = dtDCT.Select(string.Format(sUpdPartFilter,
+                        dtrDCT = dtDCT.Select(string.Format(sFiltro,
                                                                             dtrDCL["DCLEXR"].ToString(),
                                                                             dtrDCL["DCLTPD"].ToString(),
                                                                             dtrDCL["DCLSER"].ToString(),
@@ -602,19 +602,19 @@ namespace ZalnoLin
                     Order.AlteraDesconto(2, iIndexLin, MSSDUtils.cConversions.sysStringToDouble(dtrDCL["DCLTD2"].ToString()));
                     Order.AlteraDesconto(3, iIndexLin, MSSDUtils.cConversions.sysStringToDouble(dtrDCL["DCLTD3"].ToString()));
 
-                    dPriceLin = MSSDUtils.cConversions.sysStringToDouble(dtrDCL["DCLVD1"].ToString());
+                    dDesconto1 = MSSDUtils.cConversions.sysStringToDouble(dtrDCL["DCLVD1"].ToString());
 
                     // A zero DCLVD1 is still applied when the ERP already holds a unit value
                     // discount, so that it is cleared rather than inherited.
-                    if (dPriceLin > 0 || (Order.Lines[iIndexLin].DescontoValorUnit > 0 && dPriceLin == 0))
+                    if (dDesconto1 > 0 || (Order.Lines[iIndexLin].DescontoValorUnit > 0 && dDesconto1 == 0))
                     {
                         if (MSSDatabase.cDatabase.pGetParValue("CFGDesc1ValUnit") == "1")
                         {
-                            Order.AlteraDesconto(5, iIndexLin, dPriceLin);
+                            Order.AlteraDesconto(5, iIndexLin, dDesconto1);
                         }
                         else
                         {
-                            Order.AlteraDesconto(4, iIndexLin, dPriceLin);  // Valor unitário de desconto
+                            Order.AlteraDesconto(4, iIndexLin, dDesconto1);  // Valor unitário de desconto
                         }
                     }
 
@@ -688,12 +688,12 @@ namespace ZalnoLin
                         double dPneus = 0;
                         double dOleos = 0;
                         double dREEE = 0;
-                        double dTestoTemp = 0;
-                        double dRespEcologico = 0;
-                        double dSerigrafia = 0;
-                        double dTransferencia = 0;
+                        double dServicos = 0;
+                        double dPilhasEst = 0;
+                        double dPneusEst = 0;
+                        double dREEEEst = 0;
 
-                        EtiApp.Tabelas.Artigos.GetArtigoEcovalores(sArtigo, ref dPilhas, ref dPneus, ref dOleos, ref dREEE, ref dTestoTemp, ref dRespEcologico, ref dSerigrafia, ref dTransferencia);
+                        EtiApp.Tabelas.Artigos.GetArtigoEcovalores(sArtigo, ref dPilhas, ref dPneus, ref dOleos, ref dREEE, ref dServicos, ref dPilhasEst, ref dPneusEst, ref dREEEEst);
 
                         // Each eco-charge value is matched by equal amount against the item's
                         // configured charges and goes to the first one that matches. Unmatched

@@ -16,10 +16,10 @@ namespace ZalnoLin
             System.Data.DataRow dtDCTCurr = null;
             int iDirec;
             sMsg = "";
-            Eticadata.ERP.EtiEnums.TpProcuraArtigo eEtiserie = Eticadata.ERP.EtiEnums.TpProcuraArtigo.Todas;
+            Eticadata.ERP.EtiEnums.TpProcuraArtigo eTpProcuraArtigo = Eticadata.ERP.EtiEnums.TpProcuraArtigo.Todas;
             string sExercicio;
             System.Collections.Generic.List<camposUtilizador> miCampos = new System.Collections.Generic.List<camposUtilizador>();
-            System.Collections.Generic.List<camposUtilizador> miCamposServico = new System.Collections.Generic.List<camposUtilizador>();
+            System.Collections.Generic.List<camposUtilizador> miCamposLinha = new System.Collections.Generic.List<camposUtilizador>();
             Company = EtiApp.ActiveEmpresa;
             // Counted before the try, so a document that later fails still adds to iTotalDocs.
             iTotalDocs++;
@@ -32,14 +32,14 @@ namespace ZalnoLin
                 sExercicio = MSSDUtils.cStrings.sysExtractString(MSSDatabase.cDatabase.pGetParValue("CFGExercicio"), 1, MSSDUtils.cStrings.sMSSSEP2)
                                 + MSSDUtils.cStrings.sysLeft(dtDCC["DCCDTA"].ToString(), 4)
                                 + MSSDUtils.cStrings.sysExtractString(MSSDatabase.cDatabase.pGetParValue("CFGExercicio"), 3, MSSDUtils.cStrings.sMSSSEP2);
-                string sEFFCli = dtDCC["DCCCLI"].ToString();
+                string sCodFornecedor = dtDCC["DCCCLI"].ToString();
                 // A supplier code may come with an "F." prefix; it is removed so the rest can be
                 // parsed as the number, e.g. "F.123" becomes "123". int.Parse throws on anything
                 // non-numeric, which ends the import.
-                if (sEFFCli.ToUpper().StartsWith("F."))
-                    sEFFCli = sEFFCli.Substring(2, sEFFCli.Length - 2);
+                if (sCodFornecedor.ToUpper().StartsWith("F."))
+                    sCodFornecedor = sCodFornecedor.Substring(2, sCodFornecedor.Length - 2);
 
-                EtiFornecedor = EtiApp.Tabelas.Fornecedores.Find(int.Parse(sEFFCli));
+                EtiFornecedor = EtiApp.Tabelas.Fornecedores.Find(int.Parse(sCodFornecedor));
                 // The supplier record is only filled in and saved when CFGCriaCliDoc is "1" and
                 // Find returned a new record; an existing supplier is never overwritten. Fields
                 // are cut to 50 or 80 characters.
@@ -90,10 +90,10 @@ namespace ZalnoLin
 
                 supplierOrderHeader.CodSeccao = dtDCC["DCCSER"].ToString();
                 supplierOrderHeader.CodExercicio = sExercicio;
-                supplierOrderHeader.CodEntidade = int.Parse(sEFFCli);
+                supplierOrderHeader.CodEntidade = int.Parse(sCodFornecedor);
                 // The supplier is applied through AlteraEntidade so its dependent data is loaded,
                 // not only the header code.
-                supplierOrder.AlteraEntidade(Eticadata.ERP.EtiEnums.TpEntidade.Fornecedor1, int.Parse(sEFFCli), true);
+                supplierOrder.AlteraEntidade(Eticadata.ERP.EtiEnums.TpEntidade.Fornecedor1, int.Parse(sCodFornecedor), true);
                 supplierOrderHeader.AbrevMoeda = MSSDatabase.cDatabase.pGetParValue("CFGMoedaDefault");
                 supplierOrderHeader.cambio = 1D;
 
@@ -163,25 +163,25 @@ namespace ZalnoLin
                 string sCondicaoSQLlote = "DCTEXR = '{0}' AND DCTTPD = '{1}' AND DCTSER = '{2}' AND DCTNDC = '{3}' AND DCTLIN = '{4}'";
                 int iLinha = 0;
                 System.Data.DataRow[] drLotes = null;
-                foreach (System.Data.DataRow dtDCL2 in dtDCL)
+                foreach (System.Data.DataRow drDCL in dtDCL)
                 {
                     // Reset on every pass so a lot from the previous line is never used again.
                     dtDCTCurr = null;
-                    string sArticle = dtDCL2["DCLART"].ToString();
+                    string sArticle = drDCL["DCLART"].ToString();
 
                     // se for um artigo de fornecedor, não pode ser o código real do nosso artigo, mas o código do artigo do fornecedor na ficha de cliente
-                    if (MSSDUtils.cStrings.sysExtractString(dtDCL2["DCLACL"].ToString(), 15, MSSDUtils.cStrings.sMSSSEPACL) == "F")
-                        sArticle = MSSDUtils.cStrings.sysExtractString(dtDCL2["DCLACL"].ToString(), 16, MSSDUtils.cStrings.sMSSSEPACL)
-                                 + "." + MSSDUtils.cStrings.sysExtractString(dtDCL2["DCLACL"].ToString(), 20, MSSDUtils.cStrings.sMSSSEPACL)
-                                 + MSSDUtils.cStrings.sysExtractString(dtDCL2["DCLACL"].ToString(), 18, MSSDUtils.cStrings.sMSSSEPACL);
+                    if (MSSDUtils.cStrings.sysExtractString(drDCL["DCLACL"].ToString(), 15, MSSDUtils.cStrings.sMSSSEPACL) == "F")
+                        sArticle = MSSDUtils.cStrings.sysExtractString(drDCL["DCLACL"].ToString(), 16, MSSDUtils.cStrings.sMSSSEPACL)
+                                 + "." + MSSDUtils.cStrings.sysExtractString(drDCL["DCLACL"].ToString(), 20, MSSDUtils.cStrings.sMSSSEPACL)
+                                 + MSSDUtils.cStrings.sysExtractString(drDCL["DCLACL"].ToString(), 18, MSSDUtils.cStrings.sMSSSEPACL);
 
                     if (dtDCT != null)
                     {
-                        drLotes = dtDCT.Select(string.Format(sCondicaoSQLlote, dtDCL2["DCLEXR"].ToString(),
-                                                                                    dtDCL2["DCLTPD"].ToString(),
-                                                                                    dtDCL2["DCLSER"].ToString(),
-                                                                                    dtDCL2["DCLNDC"].ToString(),
-                                                                                    dtDCL2["DCLLIN"].ToString()));
+                        drLotes = dtDCT.Select(string.Format(sCondicaoSQLlote, drDCL["DCLEXR"].ToString(),
+                                                                                    drDCL["DCLTPD"].ToString(),
+                                                                                    drDCL["DCLSER"].ToString(),
+                                                                                    drDCL["DCLNDC"].ToString(),
+                                                                                    drDCL["DCLLIN"].ToString()));
                         // A line can have no lot or exactly one; more than one means the mobile
                         // side is set up without one lot per line, so the import stops.
                         if (drLotes != null)
@@ -237,23 +237,23 @@ namespace ZalnoLin
                     if (dtDCTCurr != null)
                         dQtd = MSSDUtils.cConversions.sysStringToDouble(dtDCTCurr["DCTQTD"].ToString());
                     else
-                        dQtd = MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLQTD"].ToString());
+                        dQtd = MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLQTD"].ToString());
 
                     // The article has to be set first: it loads defaults that the quantity, price,
                     // VAT and discount calls after it overwrite.
-                    supplierOrder.AlteraArtigo(iLinha, ref sArticle, ref bAfectaOutrasLinhas, ref bAssociacoesFixas, ref bAssociacoesLivres, ref eEtiserie, bVerificaStock, ref bStockDisponivel, ref bFamPararPreco, ref bFamPararQtd);
+                    supplierOrder.AlteraArtigo(iLinha, ref sArticle, ref bAfectaOutrasLinhas, ref bAssociacoesFixas, ref bAssociacoesLivres, ref eTpProcuraArtigo, bVerificaStock, ref bStockDisponivel, ref bFamPararPreco, ref bFamPararQtd);
                     supplierOrder.AlteraQuantidade(iLinha, dQtd, ref bAfectaOutrasLinhas, bVerificaStock, ref bInStockDisponivel);
-                    supplierOrder.AlteraPrecoUnitario(iLinha, MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLPRU"].ToString()), ref bMargemValida);
+                    supplierOrder.AlteraPrecoUnitario(iLinha, MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLPRU"].ToString()), ref bMargemValida);
                     supplierOrder.Lines[iLinha].TipoLinha = Eticadata.ERP.EtiEnums.TpLinha.Produto | Eticadata.ERP.EtiEnums.TpLinha.MecMaisOuMenos;
                     // int.Parse throws on an empty or non-numeric VAT rate and the whole document
                     // fails.
-                    supplierOrder.AlteraTaxaIVA(iLinha, int.Parse(dtDCL2["DCLIVA"].ToString()));
-                    supplierOrder.Lines[iLinha].DescArtigo = dtDCL2["DCLDSA"].ToString();
+                    supplierOrder.AlteraTaxaIVA(iLinha, int.Parse(drDCL["DCLIVA"].ToString()));
+                    supplierOrder.Lines[iLinha].DescArtigo = drDCL["DCLDSA"].ToString();
                     // Percentage discounts 1 to 3 go to slots 1, 2 and 3.
-                    supplierOrder.AlteraDesconto(1, iLinha, MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLTDC"].ToString()));
-                    supplierOrder.AlteraDesconto(2, iLinha, MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLTD2"].ToString()));
-                    supplierOrder.AlteraDesconto(3, iLinha, MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLTD3"].ToString()));
-                    double dDesconto1 = MSSDUtils.cConversions.sysStringToDouble(dtDCL2["DCLVD1"].ToString());
+                    supplierOrder.AlteraDesconto(1, iLinha, MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLTDC"].ToString()));
+                    supplierOrder.AlteraDesconto(2, iLinha, MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLTD2"].ToString()));
+                    supplierOrder.AlteraDesconto(3, iLinha, MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLTD3"].ToString()));
+                    double dDesconto1 = MSSDUtils.cConversions.sysStringToDouble(drDCL["DCLVD1"].ToString());
                     // The value discount is applied when it is positive, or when it is zero but
                     // the article set a unit value discount, so that default is cleared.
                     // CFGDesc1ValUnit chooses slot 5 (unit value) or slot 4.
@@ -269,7 +269,7 @@ namespace ZalnoLin
                     // DCLSTM "0" means the line does not move stock, so the warehouse is cleared.
                     // Otherwise DOCArmazem "1" takes the warehouse from field 4 of the salesman's
                     // USRACL, and any other value takes DCCARO, then DCCARD.
-                    if (dtDCL2["DCLSTM"].ToString() != "0")
+                    if (drDCL["DCLSTM"].ToString() != "0")
                     {
                         if (dtDocumento["DOCArmazem"].ToString() == "1")
                         {
@@ -305,7 +305,7 @@ namespace ZalnoLin
                     supplierOrder.Lines[iLinha].Formula = "1";
 
                     if (MSSDatabase.cDatabase.pGetParValue("CFGClassificaLinhas") == "1")
-                        supplierOrder.Lines[iLinha].CodClassMovStk = dtDCL2["DCLMTD"].ToString();
+                        supplierOrder.Lines[iLinha].CodClassMovStk = drDCL["DCLMTD"].ToString();
                     if (MSSDatabase.cDatabase.pGetParValue("CFGContadoresFlag") == "1")
                     {
                         // The counter fields are skipped when their index is 0 or less; int.Parse
@@ -317,16 +317,16 @@ namespace ZalnoLin
                     }
                     // NumLinhaReserva mirrors the line number.
                     supplierOrder.Lines[iLinha].NumLinhaReserva = iLinha;
-                    supplierOrder.Lines[iLinha].DataEntrega = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCL2["DCLDTE"].ToString());
+                    supplierOrder.Lines[iLinha].DataEntrega = MSSDUtils.cConversions.sysMSSDateToDateTime(drDCL["DCLDTE"].ToString());
                     // Each extra field is only written when both its index setting and its value
                     // are filled in. The DCT ones read fields 2 to 4 of the lot's DCTACL and need
                     // a lot.
-                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1") != "" && (dtDCL2["DCLSU1"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1")), dtDCL2["DCLSU1"].ToString());
-                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2") != "" && (dtDCL2["DCLSU2"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2")), dtDCL2["DCLSU2"].ToString());
-                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3") != "" && (dtDCL2["DCLSU3"].ToString()) != "")
-                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3")), dtDCL2["DCLSU3"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1") != "" && (drDCL["DCLSU1"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU1")), drDCL["DCLSU1"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2") != "" && (drDCL["DCLSU2"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU2")), drDCL["DCLSU2"].ToString());
+                    if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3") != "" && (drDCL["DCLSU3"].ToString()) != "")
+                        supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCLSU3")), drDCL["DCLSU3"].ToString());
                     if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL) != "")
                         supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU1")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 2, MSSDUtils.cStrings.sMSSSEPACL));
                     if (MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU2") != "" && dtDCTCurr != null && MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 3, MSSDUtils.cStrings.sMSSSEPACL) != "")
@@ -335,28 +335,28 @@ namespace ZalnoLin
                         supplierOrder.Lines[iLinha].set_CampoAdicional(short.Parse(MSSDatabase.cDatabase.pGetParValue("CFGCmpAdiDCTSU3")), MSSDUtils.cStrings.sysExtractString(dtDCTCurr["DCTACL"].ToString(), 4, MSSDUtils.cStrings.sMSSSEPACL));
 
                     // Campos de utilizador da linha
-                    miCamposServico = pPreencheCamposUtilizador(dtDCL2, "DCL", sLORREVEXProductVersion, out sMsg);
+                    miCamposLinha = pPreencheCamposUtilizador(drDCL, "DCL", sLORREVEXProductVersion, out sMsg);
                     if (sMsg != "")
                         throw new Exception("Erro Campos de Utilizador: " + sMsg);
                     // colocar os campos de utilizador no correspondente nas linhas
-                    for (int v = 0; v < miCamposServico.Count; v++)
+                    for (int v = 0; v < miCamposLinha.Count; v++)
                     {
                         // Line and lot user fields go by their numeric sIndica, while header
                         // fields went by sCampo. Lot fields come later, so they win when both use
                         // the same index.
-                        supplierOrder.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(miCamposServico[v].sIndica), miCamposServico[v].sValue);
+                        supplierOrder.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(miCamposLinha[v].sIndica), miCamposLinha[v].sValue);
                     }
 
                     // Campos de utilizador do Lote
                     if (dtDCTCurr != null)
                     {
-                        miCamposServico = pPreencheCamposUtilizador(dtDCTCurr, "DCT", sLORREVEXProductVersion, out sMsg);
+                        miCamposLinha = pPreencheCamposUtilizador(dtDCTCurr, "DCT", sLORREVEXProductVersion, out sMsg);
                         if (sMsg != "")
                             throw new Exception("Erro Campos de Utilizador: " + sMsg);
                         // colocar os campos de utilizador no correspondente nas linhas
-                        for (int v = 0; v < miCamposServico.Count; v++)
+                        for (int v = 0; v < miCamposLinha.Count; v++)
                         {
-                            supplierOrder.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(miCamposServico[v].sIndica), miCamposServico[v].sValue);
+                            supplierOrder.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(miCamposLinha[v].sIndica), miCamposLinha[v].sValue);
                         }
 
                     }

@@ -39,7 +39,7 @@ namespace ZalnoLin
             int iCurrentLine;
             int iCurrentLine_Pag;
 
-            List<camposUtilizador> oCamposUtilizador_DOC_Origem_arr = new List<camposUtilizador>();
+            List<camposUtilizador> oCamposUtilizador_RCC_arr = new List<camposUtilizador>();
             List<camposUtilizador> oCamposUtilizador_REC_arr = new List<camposUtilizador>();
             bool FinalAliquidacao = false;
             DataTable DocsAAnular = null;
@@ -141,11 +141,11 @@ namespace ZalnoLin
                 Boolean bAplicaJurosMora;
                 bAplicaJurosMora = EtiRec.Cabecalho.AplicarJurosMora;
 
-                oCamposUtilizador_DOC_Origem_arr = pPreencheCamposUtilizador(dtRCC, "RCC", sMSSProductVersion, out sMsg);
+                oCamposUtilizador_RCC_arr = pPreencheCamposUtilizador(dtRCC, "RCC", sMSSProductVersion, out sMsg);
                 if (sMsg != "")
                     throw new Exception("Erro Campos de Utilizador: " + sMsg);
-                for (int x = 0; x < oCamposUtilizador_DOC_Origem_arr.Count; x++)
-                    EtiRecCab.set_CampoAdicional(oCamposUtilizador_DOC_Origem_arr[x].sCampo, oCamposUtilizador_DOC_Origem_arr[x].sValue);
+                for (int x = 0; x < oCamposUtilizador_RCC_arr.Count; x++)
+                    EtiRecCab.set_CampoAdicional(oCamposUtilizador_RCC_arr[x].sCampo, oCamposUtilizador_RCC_arr[x].sValue);
 
                 DocsAAnular = new DataTable();
                 DocsAAnular.Clear();
@@ -578,22 +578,22 @@ namespace ZalnoLin
 
             try
             {
-                string sPasswordMSS2 = "";
+                string sPasswordSQL = "";
                 string sReferencePassW = cDatabase.pGetParValue("CFGToPCPassword");
                 // Values prefixed with "ENCRYPTED:" are decrypted. Any other value is used as it
                 // stands.
                 if (cStrings.sysLeft(sReferencePassW, "ENCRYPTED:".Length) == "ENCRYPTED:")
                 {
-                    cEncryption.Decrypt_MSS(cStrings.sysMiddle(sReferencePassW, "ENCRYPTED:".Length), cDatabase.sEncryptionPassword, "DEFAULT_ENCRYPTION_KEY_PLACEHOLDER", out sPasswordMSS2, out sMsg);
+                    cEncryption.Decrypt_MSS(cStrings.sysMiddle(sReferencePassW, "ENCRYPTED:".Length), cDatabase.sEncryptionPassword, "DEFAULT_ENCRYPTION_KEY_PLACEHOLDER", out sPasswordSQL, out sMsg);
                 }
                 else
-                    sPasswordMSS2 = sReferencePassW;
+                    sPasswordSQL = sReferencePassW;
 
                 if (!EtiApp.InitializeEtiApp("Back",
                                                 sServer,
                                                 sDB,
                                                 sUserName,
-                                                sPasswordMSS2,
+                                                sPasswordSQL,
                                                 "",
                                                 "",
                                                 "",
@@ -668,16 +668,16 @@ namespace ZalnoLin
 
             try
             {
-                String sDataExerciocio = "";
-                sDataExerciocio = cDatabase.pGetParValue("CFGExercicio");
+                String sExercicio = "";
+                sExercicio = cDatabase.pGetParValue("CFGExercicio");
 
                 // Separators are removed and [YEAR] is replaced with the current year. The
                 // exercise opened for the session therefore follows today's date, while documents
                 // build their exercise codes from their own dates.
-                sDataExerciocio = sDataExerciocio.Replace(cStrings.sMSSSEP2.ToString(), "");
-                sDataExerciocio = sDataExerciocio.Replace("[YEAR]", cStrings.sysLeft(cConversions.sysDateToStringStamp(DateTime.Now, false), 4));
+                sExercicio = sExercicio.Replace(cStrings.sMSSSEP2.ToString(), "");
+                sExercicio = sExercicio.Replace("[YEAR]", cStrings.sysLeft(cConversions.sysDateToStringStamp(DateTime.Now, false), 4));
 
-                if (!EtiApp.OpenExercicio(sDataExerciocio))
+                if (!EtiApp.OpenExercicio(sExercicio))
                 {
                     sMsg = "Exercício Eticadata inválido";
                     return false;
