@@ -216,7 +216,7 @@ namespace ZalnoLin
                             break;
                     }
 
-                    EtiCompraCab.Data = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString()); ;
+                    EtiCompraCab.Data = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                     EtiCompraCab.DataAbertura = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                     EtiCompraCab.DataAlteracao = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
 
@@ -226,8 +226,6 @@ namespace ZalnoLin
                     // Marks the number as already obtained so the ERP keeps the mobile document
                     // number instead of assigning its own.
                     EtiCompra.NumPreObtido = true;
-
-                    dtDCC["DCCSU1"].ToString();
 
                     ltCamposUti = pPreencheCamposUtilizador(dtDCC, "DCC", sMSSProductVersion, out sMsg);
 
@@ -392,7 +390,7 @@ namespace ZalnoLin
                                 EtiCompra.AddLinPag(ref p);
                             }
                             EtiCompra.LinhaPag(p).AbrevTpMovPagTes = dtPag["DCPTIP"].ToString();
-                            EtiCompra.LinhaPag(p).DataMov = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString()); ;
+                            EtiCompra.LinhaPag(p).DataMov = cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                             // The positive value field decides the kind of payment. A cheque value
                             // goes to the salesman's cash account, or else the cheque account,
                             // with bank, value date and cheque number. A cash value goes to the

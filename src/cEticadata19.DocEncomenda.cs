@@ -148,7 +148,7 @@ namespace ZalnoLin
 
                 // When the document carries no payment terms (empty, or the EOT marker), the
                 // customer's terms are used, then the configured default.
-                if (dtDCC["DCCCVD"].ToString() == "" || dtDCC["DCCCVD"].ToString() == null || dtDCC["DCCCVD"].ToString() == MSSDUtils.cStrings.sEOT.ToString())
+                if (dtDCC["DCCCVD"].ToString() == "" || dtDCC["DCCCVD"].ToString() == null || dtDCC["DCCCVD"].ToString() == MSSDUtils.cStrings.sEOT)
                 {
                     if (EtiCliente.CodCondPag != "")
                     {
@@ -192,15 +192,15 @@ namespace ZalnoLin
 
                 // Only the three known market values are copied; any other value leaves the market
                 // set by AlteraEntidade unchanged.
-                switch ((byte)EtiCliente.MercadoSubZona)
+                switch (EtiCliente.MercadoSubZona)
                 {
-                    case (byte)EtiEnums.TpMercado.tpNac:
+                    case EtiEnums.TpMercado.tpNac:
                         orderHeader.Mercado = EtiEnums.TpMercado.tpNac;
                         break;
-                    case (byte)EtiEnums.TpMercado.tpCEE:
+                    case EtiEnums.TpMercado.tpCEE:
                         orderHeader.Mercado = EtiEnums.TpMercado.tpCEE;
                         break;
-                    case (byte)EtiEnums.TpMercado.tpEst:
+                    case EtiEnums.TpMercado.tpEst:
                         orderHeader.Mercado = EtiEnums.TpMercado.tpEst;
                         break;
                 }
@@ -306,7 +306,6 @@ namespace ZalnoLin
                             if (sData_prov == "")
                                 sData_prov = dtDCC["DCCDTA"].ToString();
                             DateTime Dtdata = DateTime.ParseExact(sData_prov, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                            string dattt = Dtdata.ToString("yyyyMMdd");
                             if (drDCT["DCTDVL"].ToString() == "")
                             {
                                 EtiApp.Tabelas.Artigos.GravaLote(sArtigo, drDCT["DCTLOT"].ToString(), sArtigo + "-" + drDCT["DCTLOT"].ToString(), Dtdata.ToShortDateString(), null, "", "", "", "", "");
@@ -314,7 +313,6 @@ namespace ZalnoLin
                             else
                             {
                                 DateTime DtdataV = DateTime.ParseExact(drDCT["DCTDVL"].ToString(), "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                                string dattt0 = DtdataV.ToString("yyyyMMdd");
                                 EtiApp.Tabelas.Artigos.GravaLote(sArtigo, drDCT["DCTLOT"].ToString(), sArtigo + "-" + drDCT["DCTLOT"].ToString(), Dtdata.ToShortDateString(), DtdataV.ToShortDateString(), "", "", "", "", "");
 
                             }
@@ -941,7 +939,7 @@ namespace ZalnoLin
             // Success is signalled only by an empty sMsg: every failure inside the try ends up as
             // the caught exception's message, so any new error path must throw rather than set
             // sMsg and carry on, or the order would be reported as imported.
-            return (sMsg == "" ? true : false);
+            return sMsg == "";
 
         }
 

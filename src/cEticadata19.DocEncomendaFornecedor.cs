@@ -140,8 +140,7 @@ namespace ZalnoLin
                 supplierOrderHeader.DataAbertura = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                 supplierOrderHeader.DataAlteracao = MSSDUtils.cConversions.sysMSSDateToDateTime(dtDCC["DCCDTA"].ToString());
                 supplierOrderHeader.Numero = int.Parse(dtDCC["DCCNDC"].ToString());
-                string sNum = dtDCC["DCCRQC"].ToString();
-                supplierOrderHeader.NumExterno = sNum;
+                supplierOrderHeader.NumExterno = dtDCC["DCCRQC"].ToString();
                 supplierOrderHeader.Obs = dtDCC["DCCOBS"].ToString();
 
                 supplierOrder.NumPreObtido = true;
@@ -205,7 +204,6 @@ namespace ZalnoLin
                                 sDataCriaçao = dtDCC["DCCDTA"].ToString();
 
                             System.DateTime oDataCriaçao = System.DateTime.ParseExact(sDataCriaçao, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                            sDataCriaçao = oDataCriaçao.ToString("yyyyMMdd");
 
                             if (dtDCTCurr["DCTDVL"].ToString() == "")
                             {
@@ -217,7 +215,6 @@ namespace ZalnoLin
                             {
                                 string sDataValidade = dtDCTCurr["DCTDVL"].ToString();
                                 System.DateTime oDataValidade = System.DateTime.ParseExact(sDataValidade, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                                sDataValidade = oDataValidade.ToString("yyyyMMdd");
 
                                 EtiApp.Tabelas.Artigos.GravaLote(sArticle, dtDCTCurr["DCTLOT"].ToString(), sArticle + "-" + dtDCTCurr["DCTLOT"].ToString(), oDataCriaçao.ToShortDateString(), oDataValidade.ToShortDateString(), "", "", "", "", "");
                             }

@@ -139,7 +139,6 @@ namespace ZalnoLin
                             if (sDtaProdu == "") { sDtaProdu = dtDCC["DCCDTA"].ToString(); }
 
                             DateTime dtDtaProdu = System.DateTime.ParseExact(sDtaProdu, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                            string sDtaProduInsert = dtDtaProdu.ToString("yyyyMMdd");
 
                             if (drDCT["DCTDVL"].ToString() == "")
                             {
@@ -149,7 +148,6 @@ namespace ZalnoLin
                             {
                                 string sDtaVal = drDCT["DCTDVL"].ToString();
                                 DateTime dtDtaVali = System.DateTime.ParseExact(sDtaVal, "yyyyMMdd", System.Globalization.CultureInfo.InvariantCulture);
-                                string sDtaValInsert = dtDtaVali.ToString("yyyyMMdd");
 
                                 EtiApp.Tabelas.Artigos.GravaLote(sCodArtigo, drDCT["DCTLOT"].ToString(), sCodArtigo + "-" + drDCT["DCTLOT"].ToString(), dtDtaProdu.ToShortDateString(), dtDtaVali.ToShortDateString(), "", "", "", "", "");
                             }
@@ -301,7 +299,7 @@ namespace ZalnoLin
 
             // Success is judged only by sMsg being empty. Every failure path above throws, and the
             // catch copies the message, so true is never returned alongside an error text.
-            return (sMsg == "") ? true : false;
+            return sMsg == "";
         }
         #endregion
     }

@@ -64,7 +64,6 @@ namespace ZalnoLin
 						}
 
 						DateTime dPrd = DateTime.ParseExact(sDataLote, "yyyyMMdd", CultureInfo.InvariantCulture);
-						string sPrd = dPrd.ToString("yyyyMMdd");
 						if (dtLote["DCTDVL"].ToString() == "")
 						{
 							EtiApp.Tabelas.Artigos.GravaLote(sArtigo, dtLote["DCTLOT"].ToString(), sArtigo + "-" + dtLote["DCTLOT"].ToString(), dPrd.ToShortDateString(), null, "", "", "", "", "");
@@ -72,7 +71,6 @@ namespace ZalnoLin
 						else
 						{
 							DateTime dPv = DateTime.ParseExact(dtLote["DCTDVL"].ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
-							string sPv = dPv.ToString("yyyyMMdd");
 							EtiApp.Tabelas.Artigos.GravaLote(sArtigo, dtLote["DCTLOT"].ToString(), sArtigo + "-" + dtLote["DCTLOT"].ToString(), dPrd.ToShortDateString(), dPv.ToShortDateString(), "", "", "", "", "");
 						}
 					}
@@ -459,7 +457,7 @@ namespace ZalnoLin
                 if (dtLote != null && dtLote["DCTNSR"].ToString() != "")
 				{
 					EtiVenda.SetCountLinNumSerie(iLinha, 1);
-					EtiVenda.Lines[iLinha].set_NumSerie1((Int16)1, dtLote["DCTNSR"].ToString());
+					EtiVenda.Lines[iLinha].set_NumSerie1(1, dtLote["DCTNSR"].ToString());
 				}
 				// The cost uses the full quantity, offers included. The kit flag changes how the
 				// cost is worked out.
@@ -737,12 +735,12 @@ namespace ZalnoLin
 					// parameter.
 					if (int.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")) > 0)
 					{
-						EtiVenda.Lines[iLinha].set_CampoAdicional(Int16.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")), (object)dtDCC["DCCCTA"].ToString());
+						EtiVenda.Lines[iLinha].set_CampoAdicional(Int16.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiContAct")), dtDCC["DCCCTA"].ToString());
 					}
 
 					if (int.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")) > 0)
 					{
-						EtiVenda.Lines[iLinha].set_CampoAdicional(Int16.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")), (object)dtDCC["DCCUCT"].ToString());
+						EtiVenda.Lines[iLinha].set_CampoAdicional(Int16.Parse(MSSDatabase.cDatabase.pGetParValue("CFGIdxCmpAdiUltCont")), dtDCC["DCCUCT"].ToString());
 					}
 				}
 
@@ -859,7 +857,7 @@ namespace ZalnoLin
 				{
 					for (int iCpoUti = 0; iCpoUti < arrCamposUser.Count; iCpoUti++)
 					{
-						EtiVenda.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(arrCamposUser[iCpoUti].sIndica.ToString()), arrCamposUser[iCpoUti].sValue);
+						EtiVenda.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(arrCamposUser[iCpoUti].sIndica), arrCamposUser[iCpoUti].sValue);
 					}
 				}
 
@@ -875,7 +873,7 @@ namespace ZalnoLin
 					{
 						for (int iCpoUti = 0; iCpoUti < arrCamposUser.Count; iCpoUti++)
 						{
-							EtiVenda.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(arrCamposUser[iCpoUti].sIndica.ToString()), arrCamposUser[iCpoUti].sValue);
+							EtiVenda.Lines[iLinha].set_CampoAdicional((short)MSSDUtils.cConversions.sysStringToInt(arrCamposUser[iCpoUti].sIndica), arrCamposUser[iCpoUti].sValue);
 						}
 					}
 				}

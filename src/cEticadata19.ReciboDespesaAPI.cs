@@ -361,8 +361,7 @@ namespace ZalnoLin
 
                 if (bAplicaJurosMora)
                 {
-                    string sAbrevTpDoc = oTipoDoc.AbrevTpDocSupDeb;
-                    EtiRec.Cabecalho.AbrevTpDocEncargos = sAbrevTpDoc;
+                    EtiRec.Cabecalho.AbrevTpDocEncargos = oTipoDoc.AbrevTpDocSupDeb;
                 }
 
                 if (EtiRec.Validate())

@@ -188,7 +188,7 @@ namespace ZalnoLin
                         {
                             // This branch is only reached when SRVANU is "S", so the expression
                             // always yields true.
-                            oApvRep.Cabecalho.Anulado = (dtSRV["SRVANU"].ToString() == "S" ? true : false);
+                            oApvRep.Cabecalho.Anulado = dtSRV["SRVANU"].ToString() == "S";
                         }
                     }
 
@@ -422,8 +422,7 @@ namespace ZalnoLin
 
                             Act.HoraInicio = cConversions.sysMSSTimeFormated(dtAct["SITHRI"].ToString(), true);
 
-                            string sActDescr = "";
-                            sActDescr = dtAct["SITDSC"].ToString();
+                            string sActDescr = dtAct["SITDSC"].ToString();
 
                             // The description falls back to SITRLI only when SITDSC is empty.
                             if (sActDescr == "")
@@ -454,11 +453,9 @@ namespace ZalnoLin
 
 
                                 string WhChave;
-                                string WhHardware;
                                 // The warehouse key is the 4th field of USRACL. The same value is
                                 // also used as the location.
                                 WhChave = cStrings.sysExtractString(drCurrentSalesman["USRACL"].ToString(), 4, cStrings.sMSSSEPACL);
-                                WhHardware = cStrings.sysExtractString(drCurrentSalesman["USRACL"].ToString(), 4, cStrings.sMSSSEPACL);
                                 // The filter values are inserted into the Select expression as
                                 // they are. The line number is left unquoted, so it has to be
                                 // numeric.
@@ -658,7 +655,7 @@ namespace ZalnoLin
                     EtiCliente = null;
             }
 
-            return (sMsg == "" ? true : false);
+            return sMsg == "";
         }
 
 #pragma warning disable S3267 // Loops should be simplified with "LINQ" expressions
@@ -722,7 +719,7 @@ namespace ZalnoLin
                                 arrCampos.Add(new camposUtilizador(sFMDefValue, linhadados[sMSSField].ToString(), iIndex.ToString()));
                             }
                         }
-                        else if (sFMDefValue.Trim() != "" && linhadados[sMSSField].ToString().Trim() != "" && sFMDefValue.Replace("´", "").Replace("\a", "").Trim() != "")
+                        else if (sFMDefValue.Trim() != "" && linhadados[sMSSField].ToString().Trim() != "" && sFMDefValue.Replace("´", "").Replace(cStrings.sMSSSEPACL.ToString(), "").Trim() != "")
                         {
                             throw new Exception("Tem de indicar o número do indice do campo");
                         }

@@ -70,7 +70,7 @@ namespace ZalnoLin {
 				EtiCliente.ContaBanc = drCLI["CLINIB"].ToString();
 				// Takes field 12 of the CLIACL separated list and strips the ETX marker. The same
 				// list's field 10 is read for the salesperson below.
-				EtiCliente.Internet = cStrings.sysExtractString(drCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+				EtiCliente.Internet = cStrings.sysExtractString(drCLI["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
 				// Existing zone assignments in the ERP are kept; the current salesperson's zone is
 				// only a fallback.
 				if (EtiCliente.AbrevSubZona == "") {
@@ -331,7 +331,7 @@ namespace ZalnoLin {
 				EtiFornecedor.Obs = dtFor["CLIOBS"].ToString();
 				EtiFornecedor.Desconto = cConversions.sysStringToDouble(dtFor["CLITDC"].ToString());
 				EtiFornecedor.ContaBanc = dtFor["CLINIB"].ToString();
-				EtiFornecedor.Internet = cStrings.sysExtractString(dtFor["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "").ToString();
+				EtiFornecedor.Internet = cStrings.sysExtractString(dtFor["CLIACL"].ToString(), 12, cStrings.sMSSSEPACL).Replace(cStrings.sMSSETX.ToString(), "");
 				if (EtiFornecedor.AbrevSubZona == "") {
 					EtiFornecedor.AbrevSubZona = drCurrentSalesman["USRSubZona"].ToString();
 				}
