@@ -667,8 +667,7 @@ namespace ZalnoLin
 
             try
             {
-                String sExercicio = "";
-                sExercicio = cDatabase.pGetParValue("CFGExercicio");
+                String sExercicio = cDatabase.pGetParValue("CFGExercicio");
 
                 // Separators are removed and [YEAR] is replaced with the current year. The
                 // exercise opened for the session therefore follows today's date, while documents
